@@ -1,0 +1,20 @@
+using Torvono.Build;
+using Torvono.Core;
+using Torvono.Enemy;
+using Torvono.Game;
+using Torvono.Mounts;
+using Torvono.Multiplayer;
+using Torvono.Player;
+using Torvono.Squadron;
+using Unity.Collections;
+using Unity.Netcode;
+using UnityEngine;
+namespace Torvono.Gathering {
+/// <summary>
+/// Items gathered or made; the order of the values matters wherever they are stored by number.
+/// </summary>
+public enum Item {
+    PalmWood, SidrWood, CoralStone, Clay, Salt, SidrHoney, Pearl, Fossil, Dates, Shells,
+    Wool, Meat, Milk, Eggs, Gold, Arfaj,
+}
+}
