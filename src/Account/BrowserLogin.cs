@@ -56,7 +56,7 @@ namespace Torvono.Account
 
         public static string AuthorizeUrl(string provider, string redirect, string state, string challenge)
         {
-            return "https://" + CloudConfig.Domain + "/oauth2/authorize"
+            return CloudConfig.DomainUrl + "/oauth2/authorize"
                 + "?identity_provider=" + Uri.EscapeDataString(provider)
                 + "&response_type=code"
                 + "&client_id=" + Uri.EscapeDataString(CloudConfig.ClientId)
@@ -190,7 +190,7 @@ namespace Torvono.Account
                 + "&code=" + Uri.EscapeDataString(code)
                 + "&redirect_uri=" + Uri.EscapeDataString(redirect)
                 + "&code_verifier=" + Uri.EscapeDataString(verifier);
-            using (var req = new UnityWebRequest("https://" + CloudConfig.Domain + "/oauth2/token", "POST"))
+            using (var req = new UnityWebRequest(CloudConfig.DomainUrl + "/oauth2/token", "POST"))
             {
                 req.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(body));
                 req.downloadHandler = new DownloadHandlerBuffer();

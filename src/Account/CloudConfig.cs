@@ -24,8 +24,21 @@ namespace Torvono.Account
         public static bool Ready => UserPoolId.Length > 0 && ClientId.Length > 0
                                     && IdentityPoolId.Length > 0 && SaveBucket.Length > 0;
 
-        public static string IdpEndpoint { get { return "https://cognito-idp." + Region + ".amazonaws.com/"; } }
-        public static string IdentityEndpoint { get { return "https://cognito-identity." + Region + ".amazonaws.com/"; } }
+        // A -torvonoCloudUrl argument sends the user pool, identity pool, hosted login and save
+        // requests to that one address instead; without it they go where they always did.
+        public static string CloudUrl { get; } = FromCommandLine();
+
+        static string FromCommandLine()
+        {
+            string[] args = Environment.GetCommandLineArgs();
+            for (int i = 0; i < args.Length; i++)
+                if (args[i] == "-torvonoCloudUrl" && i + 1 < args.Length) return args[i + 1].TrimEnd('/');
+            return null;
+        }
+
+        public static string IdpEndpoint { get { return CloudUrl != null ? CloudUrl + "/" : "https://cognito-idp." + Region + ".amazonaws.com/"; } }
+        public static string IdentityEndpoint { get { return CloudUrl != null ? CloudUrl + "/" : "https://cognito-identity." + Region + ".amazonaws.com/"; } }
+        public static string DomainUrl { get { return CloudUrl ?? "https://" + Domain; } }
         public static string LoginProvider { get { return "cognito-idp." + Region + ".amazonaws.com/" + UserPoolId; } }
     }
 

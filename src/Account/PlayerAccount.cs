@@ -369,7 +369,7 @@ public class PlayerAccount : MonoBehaviour {
         };
         var auth = AwsSigV4.Authorization(method, path, "", headers, hash,
             _creds.AccessKeyId, _creds.SecretKey, "me-central-1", "s3", now);
-        var r = new UnityWebRequest("https://" + host + path, method) {
+        var r = new UnityWebRequest((CloudConfig.CloudUrl ?? "https://" + host) + path, method) {
             downloadHandler = new DownloadHandlerBuffer(),
             timeout = 30,
         };

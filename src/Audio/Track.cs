@@ -1,4 +1,3 @@
-using Torvono.Camera;
 using Torvono.Core;
 using Torvono.Game;
 using Unity.Netcode;

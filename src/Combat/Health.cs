@@ -125,7 +125,7 @@ namespace Torvono.Combat
 
         public void ResetFull() => Current = maxHealth;
 
-        public void SetMax(float value, bool fill)
+        public void SetMax(float value, bool fill = false)
         {
             maxHealth = value;
             // Without fill, Current is cut down to the new max but never raised.

@@ -3,10 +3,6 @@ using UnityEngine;
 
 namespace Torvono.Game
 {
-    public enum DisplayMode { Window, FullScreen, ExclusiveFullScreen }
-    public enum ControlMode { Automatic, ForceController, KeyboardMouse }
-    public enum MouseStyle { Torvono, Gw2 }
-
     /// <summary>Durable settings applied immediately from the in-game menu.</summary>
     public static class GameSettings
     {
@@ -43,7 +39,7 @@ namespace Torvono.Game
         {
             MasterVolume = PlayerPrefs.GetFloat(Prefix + "Master", 1f);
             MusicVolume = PlayerPrefs.GetFloat(Prefix + "Music", 0.35f);
-            // A missing key gives 0, which is Window, not the FullScreen field default.
+            // A missing key gives 0, which is FullScreen, the field default.
             Display = (DisplayMode)PlayerPrefs.GetInt(Prefix + "Display", 0);
             Width = PlayerPrefs.GetInt(Prefix + "Width", 0);
             Height = PlayerPrefs.GetInt(Prefix + "Height", 0);
@@ -56,7 +52,7 @@ namespace Torvono.Game
             Controls = (ControlMode)PlayerPrefs.GetInt(Prefix + "Controls", 0);
             CameraSpeed = PlayerPrefs.GetFloat(Prefix + "CameraSpeed", 1f);
             InvertCamera = PlayerPrefs.GetInt(Prefix + "Invert", 0) == 1;
-            // A missing key gives 0, which is Torvono, not the Gw2 field default.
+            // A missing key gives 0, which is Gw2, the field default.
             Mouse = (MouseStyle)PlayerPrefs.GetInt(Prefix + "MouseStyle", 0);
             if (Width <= 0 || Height <= 0) { Width = Screen.currentResolution.width; Height = Screen.currentResolution.height; }
             _loaded = true;
@@ -92,7 +88,7 @@ namespace Torvono.Game
             MasterVolume = Mathf.Clamp01(MasterVolume); MusicVolume = Mathf.Clamp01(MusicVolume);
             CameraSpeed = Mathf.Clamp(CameraSpeed, 0.25f, 3f);
             AudioListener.volume = MasterVolume;
-            // Automatic and ForceController both leave the controller enabled.
+            // Automatic and Controller both leave the controller enabled.
             Torvono.Core.TorvonoInput.ControllerEnabled = Controls != ControlMode.KeyboardMouse;
             Torvono.Core.TorvonoInput.ClassicMouse = Mouse == MouseStyle.Gw2;
             FieldOfView = Mathf.Clamp(FieldOfView, 40f, 100f);

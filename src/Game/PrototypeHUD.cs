@@ -275,7 +275,7 @@ namespace Torvono.Game
             string keys =
                 "WASD / arrows  move     Q E  turn left / right\n" +
                 "Shift  sprint     Space  jump\n" +
-                (GameSettings.Mouse == MouseStyle.Gw2Style
+                (GameSettings.Mouse == MouseStyle.Gw2
                     ? "Right mouse (hold)  look   Both  run   Wheel  zoom\n1  Pearl Slash (hold)\n"
                     : "Mouse  look     Wheel  zoom\nLeft click / 1  Pearl Slash (hold)\n") +
                 "1-5  attacks   6  full heal (15 s)   V  dodge\n" +
@@ -1550,7 +1550,7 @@ namespace Torvono.Game
                 float side = 18f * span;
                 var mine = new System.Collections.Generic.HashSet<string>();
                 foreach (var plot in HomePlot.All)
-                    if (plot.isTownPlot && (plot.HasAccess || plot.Built != HomeKind.None)) mine.Add(plot.plotName);
+                    if (plot.isTownPlot && (plot.HasAccess || plot.Built != HouseSize.None)) mine.Add(plot.plotName);
                 foreach (var plot in World.HousePlots)
                 {
                     Vector2 at = MapPoint(plot.Position, outer);
@@ -2008,7 +2008,7 @@ namespace Torvono.Game
 
             bool controller = GameSettings.Controls == ControlMode.Controller
                 || (GameSettings.Controls == ControlMode.Automatic && pad != null);
-            bool gw2 = GameSettings.Mouse == MouseStyle.Gw2Style;
+            bool gw2 = GameSettings.Mouse == MouseStyle.Gw2;
             string[] lines = controller
                 ? new[]
                 {

@@ -171,7 +171,7 @@ namespace Torvono.Game
                 data.nextReward = quest.NextReward;
                 // A chest whose lid was never lifted is still a chest.
                 foreach (var ch in quest.UnopenedRewards())
-                    data.unopenedRewards.Add(new RewardSave { chest = ch.chest, rarity = (int)ch.rarity });
+                    data.unopenedRewards.Add(new RewardSave { chest = ch.reward, rarity = (int)ch.rarity });
             }
 
             // Whether your name is written to you in Arabic or in Latin letters.

@@ -1,11 +1,8 @@
-using Torvono.Build;
 using Torvono.Core;
-using Torvono.Enemy;
+using Torvono.Enemies;
 using Torvono.Game;
 using Torvono.Mounts;
-using Torvono.Multiplayer;
 using Torvono.Player;
-using Torvono.Squadron;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using Torvono.Core;
-using Torvono.Squadron;
 using Torvono.Game;
 using Unity.Netcode;
 using UnityEngine;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Torvono.Core;
-using Torvono.Enemy;
+using Torvono.Enemies;
 using Torvono.Game;
 using Unity.Netcode;
 using UnityEngine;

@@ -252,7 +252,7 @@ namespace Torvono.Net
         {
             if (_localHealth == null) return;
             GameObject source = attacker.TryGet(out NetworkObject of) ? of.gameObject : null;
-            _localHealth.TakeDamage(amount, source, byProcession: false);
+            _localHealth.TakeDamage(amount, source, crit: false);
         }
 
         public void ShareField(FieldType type, Vector3 at, float radius, float seconds)
@@ -264,7 +264,7 @@ namespace Torvono.Net
         void FieldRpc(byte type, Vector3 at, float radius, float seconds)
         {
             CombatVfx vfx = CombatVfx.Instance;
-            if (vfx != null) vfx.SpawnField((FieldType)type, at, radius, seconds, gameObject, sounds: true);
+            if (vfx != null) vfx.SpawnField((FieldType)type, at, radius, seconds, gameObject, remote: true);
         }
 
         public void ShareHeal(Vector3 at, float radius, float amount)

@@ -1,4 +1,3 @@
-using Torvono.Building;
 using Torvono.Crafting;
 using Torvono.Gathering;
 using Torvono.Housing;

@@ -1,0 +1,129 @@
+// The start: does the Unity player's part for the game on the stand-in engine (stubs/Unity).
+// It boots the game, runs its frames at real time until the game quits, and plays the commands
+// it reads, one a line, from standard input or the file after --input. The end of input quits.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+static class Program
+{
+    const float FrameSeconds = 1f / 60f;
+
+    static int Main(string[] args)
+    {
+        var game = new List<string>();
+        string inputFile = null;
+        for (int i = 0; i < args.Length; i++)
+        {
+            if (args[i] == "--input" && i + 1 < args.Length) inputFile = args[++i];
+            else game.Add(args[i]);
+        }
+
+        var commands = new BlockingCollection<string>();
+        var reader = new Thread(() =>
+        {
+            TextReader input = inputFile != null ? File.OpenText(inputFile) : Console.In;
+            for (string line; (line = input.ReadLine()) != null;) commands.Add(line);
+            commands.CompleteAdding();
+        }) { IsBackground = true };
+        reader.Start();
+
+        EngineLoop.Boot(game.ToArray(), typeof(Torvono.Core.World).Assembly);
+        var clock = Stopwatch.StartNew();
+        double last = 0;
+        float busyUntil = 0f;
+        int busyFrame = 0;
+        Action finish = null;
+        while (!EngineLoop.HasQuit)
+        {
+            double now = clock.Elapsed.TotalSeconds;
+            EngineLoop.Step((float)(now - last));
+            last = now;
+
+            bool busy = UnityEngine.Time.realtimeSinceStartup < busyUntil || UnityEngine.Time.frameCount < busyFrame;
+            if (!busy && finish != null) { finish(); finish = null; busy = true; }
+            if (!busy && commands.TryTake(out string line))
+            {
+                try
+                {
+                    Play(line.Trim(), ref busyUntil, ref busyFrame, ref finish);
+                }
+                catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)
+                {
+                    Console.WriteLine($"? {line}  ({e.Message})");
+                }
+            }
+            else if (!busy && commands.IsCompleted) Application.Quit();
+
+            double spare = FrameSeconds - (clock.Elapsed.TotalSeconds - now);
+            if (spare > 0) Thread.Sleep(TimeSpan.FromSeconds(spare));
+        }
+        return 0;
+    }
+
+    /// <summary>Starts one command; a command that takes time sets when the next may start.</summary>
+    static void Play(string line, ref float busyUntil, ref int busyFrame, ref Action finish)
+    {
+        string[] words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return;
+        float now = UnityEngine.Time.realtimeSinceStartup;
+        int frame = UnityEngine.Time.frameCount;
+        switch (words[0].ToLowerInvariant())
+        {
+            case "press":
+                EngineLoop.Tap(Enum.Parse<Key>(words[1], true));
+                busyFrame = frame + 2;
+                break;
+            case "hold":
+                Key key = Enum.Parse<Key>(words[1], true);
+                EngineLoop.Press(key);
+                busyUntil = now + Number(words[2]);
+                finish = () => EngineLoop.Release(key);
+                break;
+            case "mouse":
+                int button = words[1].ToLowerInvariant() == "right" ? 1 : 0;
+                EngineLoop.MouseButton(button, true);
+                busyUntil = now + Number(words[2]);
+                finish = () => EngineLoop.MouseButton(button, false);
+                break;
+            case "look":
+                EngineLoop.MoveMouse(Number(words[1]), Number(words[2]));
+                busyFrame = frame + 1;
+                break;
+            case "scroll":
+                EngineLoop.Scroll(Number(words[1]));
+                busyFrame = frame + 1;
+                break;
+            case "click":
+                string text = line.Substring(line.IndexOf(' ') + 1).Trim();
+                if (!EngineLoop.Click(text)) Console.WriteLine($"no button: {text}");
+                busyFrame = frame + 2;
+                break;
+            case "type":
+                EngineLoop.Type(int.Parse(words[1], CultureInfo.InvariantCulture), words.Length > 2 ? words[2] : "");
+                busyFrame = frame + 1;
+                break;
+            case "wait":
+                busyUntil = now + Number(words[1]);
+                break;
+            case "screen":
+                Console.Write(EngineLoop.ScreenText());
+                Console.Out.Flush();
+                break;
+            case "quit":
+                Application.Quit();
+                break;
+            default:
+                Console.WriteLine($"? {line}");
+                break;
+        }
+    }
+
+    static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+}

@@ -1,0 +1,117 @@
+// Test harness: each test runs in a world of its own, as a fresh start of the game would: its own
+// copies of the engine and the game (a new AssemblyLoadContext, so no static state carries over)
+// and its own data folder for saves and settings.
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using System.Runtime.Loader;
+using Torvono.Core;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Torvono.Tests
+{
+    public abstract class GameTest
+    {
+        /// <summary>Outside a world: runs the calling test again inside a fresh one and returns
+        /// true, so the caller returns. Inside the world: false, and the test goes on.</summary>
+        protected bool Fresh([CallerMemberName] string test = "") => Fresh(test, NewDataFolder());
+
+        protected bool Fresh(string test, string dataFolder)
+        {
+            if (AssemblyLoadContext.GetLoadContext(GetType().Assembly) != AssemblyLoadContext.Default) return false;
+            RunInWorld(test, dataFolder);
+            return true;
+        }
+
+        /// <summary>Runs a method of this class in a fresh world with the given data folder.</summary>
+        protected void RunInWorld(string method, string dataFolder)
+        {
+            var world = new Isolation();
+            Environment.SetEnvironmentVariable("TORVONO_DATA_DIR", dataFolder);
+            try
+            {
+                Type type = world.LoadFromAssemblyPath(GetType().Assembly.Location).GetType(GetType().FullName);
+                MethodInfo body = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                body.Invoke(Activator.CreateInstance(type), null);
+            }
+            catch (TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+            }
+            finally
+            {
+                world.Unload();
+            }
+        }
+
+        protected static string NewDataFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "torvono-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>Starts the game as play/ does, with these arguments on its command line (the
+        /// game reads them from there); with -batchmode the opening screens stay shut.</summary>
+        protected static void Start(params string[] arguments)
+        {
+            var line = new string[arguments.Length + 1];
+            line[0] = "play";
+            arguments.CopyTo(line, 1);
+            typeof(Environment).GetField("s_commandLineArgs", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, line);
+            EngineLoop.Boot(arguments, typeof(World).Assembly);
+            Wait(0.1f);
+        }
+
+        protected static void Wait(float seconds) => EngineLoop.Run(seconds);
+
+        protected static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) EngineLoop.Step(0.02f);
+        }
+
+        protected static void Press(Key key)
+        {
+            EngineLoop.Tap(key);
+            Frames(2);
+        }
+
+        protected static void Hold(Key key, float seconds)
+        {
+            EngineLoop.Press(key);
+            Wait(seconds);
+            EngineLoop.Release(key);
+            Frames(1);
+        }
+
+        protected static void Click(string text)
+        {
+            Assert.True(EngineLoop.Click(text), "no button: " + text + "\n" + EngineLoop.ScreenText());
+            Frames(2);
+        }
+
+        protected static string Screen => EngineLoop.ScreenText();
+
+        protected static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
+
+        private sealed class Isolation : AssemblyLoadContext
+        {
+            public Isolation() : base(isCollectible: true)
+            {
+            }
+
+            protected override Assembly Load(AssemblyName name)
+            {
+                if (name.Name == "UnityEngine" || name.Name == "Torvono" || name.Name == typeof(GameTest).Assembly.GetName().Name)
+                    return LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"));
+                return null;
+            }
+        }
+    }
+}
