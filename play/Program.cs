@@ -106,14 +106,15 @@ static class Program
                 busyFrame = frame + 2;
                 break;
             case "type":
-                EngineLoop.Type(int.Parse(words[1], CultureInfo.InvariantCulture), words.Length > 2 ? words[2] : "");
+                if (!EngineLoop.Type(int.Parse(words[1], CultureInfo.InvariantCulture), words.Length > 2 ? words[2] : ""))
+                    Console.WriteLine($"no field: {words[1]}");
                 busyFrame = frame + 1;
                 break;
             case "wait":
                 busyUntil = now + Number(words[1]);
                 break;
             case "screen":
-                Console.Write(EngineLoop.ScreenText());
+                Console.WriteLine(EngineLoop.ScreenText());
                 Console.Out.Flush();
                 break;
             case "quit":

@@ -123,7 +123,7 @@ namespace Torvono.Game
         static Material Paint(Color color)
         {
             if (!Paints.TryGetValue(color, out Material material))
-                Paints[color] = material = new Material(Shader.Find("Standard")) { color = color };
+                Paints[color] = material = new Material(Shader.Find("Universal Render Pipeline/Lit")) { color = color };
             return material;
         }
 

@@ -98,6 +98,8 @@ namespace Torvono.Player
             _health.IsInvulnerable = () => Time.time < _invulnerableUntil;
             _health.IsBlocking = () => Time.time < _braceUntil;
             _health.Blocked += StrikeBack;
+            // Back at the checkpoint, a fallen player stands up again.
+            _controller.Respawned += () => { if (_health.IsDead) _health.ResetFull(); };
             Endurance = maxEndurance;
             HealSkill = new Skill("6", "Full Heal", "شفاء كامل", 15f, () => _health.Heal(_health.maxHealth, true));
             SetClass(CurrentClass);
@@ -246,7 +248,7 @@ namespace Torvono.Player
         Vector3 Ahead(Health target, float distance) =>
             target != null ? target.transform.position : transform.position + transform.forward * distance;
 
-        int Strike(float range, float halfAngle, float damage) => CombatUtil.HitArc(transform.position,
+        void Strike(float range, float halfAngle, float damage) => CombatUtil.HitArc(transform.position,
             transform.forward, range, halfAngle, Damage(damage), _health.team, gameObject);
 
         void Blast(Vector3 at, float radius, float damage)

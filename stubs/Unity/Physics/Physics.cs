@@ -1,5 +1,4 @@
-// Stand-in for Unity's physics queries (no Unity here), written from the game's calls: sphere
-// casts and overlaps against the colliders and the terrain.
+// Stand-in for Unity's physics queries (no Unity here), written from the game's calls: sphere casts and overlaps.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -35,7 +34,7 @@ namespace UnityEngine
             if (dir.sqrMagnitude < 0.5f) return false;
             bool found = false;
             float best = maxDistance;
-            foreach (Collider c in Collider.Enabled())
+            foreach (Collider c in Collider.Near(origin + dir * (maxDistance / 2f), maxDistance / 2f + radius))
             {
                 if (c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
                 if (!c.Cast(origin, radius, dir, best, out float distance, out Vector3 point, out Vector3 normal)) continue;
@@ -52,7 +51,7 @@ namespace UnityEngine
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             int count = 0;
-            List<Collider> colliders = Collider.Enabled();
+            List<Collider> colliders = Collider.Near(position, radius);
             for (int i = 0; i < colliders.Count && count < results.Length; i++)
             {
                 Collider c = colliders[i];

@@ -1,5 +1,4 @@
-// Stand-in for Unity's terrain (no Unity here), written from the game's calls and the world
-// builder's: a height field that the ground queries and the physics stand on.
+// Stand-in for Unity's terrain (no Unity here), written from the game's and the world builder's calls.
 using System;
 using System.Collections.Generic;
 
@@ -155,7 +154,7 @@ namespace UnityEngine
             float rest = float.NegativeInfinity;
             foreach (Collider c in colliders)
             {
-                if (!(c is TerrainCollider) || !c.gameObject.ActiveInHierarchy) continue;
+                if (!(c is TerrainCollider)) continue;
                 Terrain terrain = c.GetComponent<Terrain>();
                 if (terrain == null || terrain.terrainData == null) continue;
                 TerrainData data = terrain.terrainData;

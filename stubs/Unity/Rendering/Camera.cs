@@ -1,5 +1,4 @@
-// Stand-in for Unity's cameras, lights and graphics settings (no Unity here), written from the
-// game's calls: there is no graphics device, so they hold their values and draw nothing.
+// Stand-in for Unity's cameras, lights and graphics settings (no Unity here), written from the game's calls; nothing is drawn.
 namespace UnityEngine.Rendering
 {
     /// <summary>The graphics API in use; Null when there is none, as here.</summary>
@@ -43,18 +42,9 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The kinds of light.</summary>
-    public enum LightType
-    {
-        Directional = 1,
-        Point = 2
-    }
-
     /// <summary>A light's settings; nothing is lit.</summary>
     public class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
-
         public Color color { get; set; } = Color.white;
 
         public float intensity { get; set; } = 1f;

@@ -1,5 +1,4 @@
-// Stand-in for Unity's rendering (no Unity here), written from the game's calls: renderers,
-// materials and lines keep what they are given and draw nothing.
+// Stand-in for Unity's rendering (no Unity here), written from the game's calls: renderers and materials keep values, draw nothing.
 using System.Collections.Generic;
 
 namespace UnityEngine

@@ -1,5 +1,4 @@
-// Stand-in for Unity's textures (no Unity here), written from the game's calls: a Texture2D keeps
-// its pixels, 8 bits a channel as its RGBA formats store them, and is never uploaded anywhere.
+// Stand-in for Unity's textures (no Unity here), written from the game's calls: a Texture2D keeps its pixels, 8 bits a channel.
 namespace UnityEngine.Experimental.Rendering
 {
     /// <summary>How a texture's pixels are stored.</summary>
