@@ -39,20 +39,21 @@ static class Program
         double last = 0;
         float busyUntil = 0f;
         int busyFrame = 0;
-        Action finish = null;
+        var releases = new List<(float at, Action release)>();
         while (!EngineLoop.HasQuit)
         {
             double now = clock.Elapsed.TotalSeconds;
             EngineLoop.Step((float)(now - last));
             last = now;
 
+            foreach (var due in releases.FindAll(r => r.at <= UnityEngine.Time.realtimeSinceStartup)) due.release();
+            releases.RemoveAll(r => r.at <= UnityEngine.Time.realtimeSinceStartup);
             bool busy = UnityEngine.Time.realtimeSinceStartup < busyUntil || UnityEngine.Time.frameCount < busyFrame;
-            if (!busy && finish != null) { finish(); finish = null; busy = true; }
             if (!busy && commands.TryTake(out string line))
             {
                 try
                 {
-                    Play(line.Trim(), ref busyUntil, ref busyFrame, ref finish);
+                    Play(line.Trim(), ref busyUntil, ref busyFrame, releases);
                 }
                 catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)
                 {
@@ -67,8 +68,9 @@ static class Program
         return 0;
     }
 
-    /// <summary>Starts one command; a command that takes time sets when the next may start.</summary>
-    static void Play(string line, ref float busyUntil, ref int busyFrame, ref Action finish)
+    /// <summary>Starts one command. A held key or button goes up by itself later while the next
+    /// commands run; wait, and the commands that need a frame, set when the next may start.</summary>
+    static void Play(string line, ref float busyUntil, ref int busyFrame, List<(float, Action)> releases)
     {
         string[] words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return;
@@ -83,14 +85,14 @@ static class Program
             case "hold":
                 Key key = Enum.Parse<Key>(words[1], true);
                 EngineLoop.Press(key);
-                busyUntil = now + Number(words[2]);
-                finish = () => EngineLoop.Release(key);
+                releases.Add((now + Number(words[2]), () => EngineLoop.Release(key)));
+                busyFrame = frame + 1;
                 break;
             case "mouse":
                 int button = words[1].ToLowerInvariant() == "right" ? 1 : 0;
                 EngineLoop.MouseButton(button, true);
-                busyUntil = now + Number(words[2]);
-                finish = () => EngineLoop.MouseButton(button, false);
+                releases.Add((now + Number(words[2]), () => EngineLoop.MouseButton(button, false)));
+                busyFrame = frame + 1;
                 break;
             case "look":
                 EngineLoop.MoveMouse(Number(words[1]), Number(words[2]));

@@ -115,6 +115,7 @@ namespace Torvono.Game
                 _bag = player.GetComponent<Inventory>();
                 _gatherer = player.GetComponent<Gatherer>();
                 _breath = player.GetComponent<Breath>();
+                _look = player.GetComponentInChildren<CharacterLook>();
             }
         }
 
