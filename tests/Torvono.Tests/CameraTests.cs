@@ -21,7 +21,7 @@ namespace Torvono.Tests
             float before = Yaw;
             EngineLoop.MoveMouse(dx, dy);
             Frames(2);
-            return Mathf.DeltaAngle(before, Yaw);
+            return Mathf.Repeat(Yaw - before + 180f, 360f) - 180f;
         }
 
         [Fact]

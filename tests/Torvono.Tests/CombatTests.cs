@@ -15,11 +15,7 @@ namespace Torvono.Tests
         /// <summary>Puts the player on the ground at x, z facing a direction.</summary>
         static PlayerCombat Stand(float x, float z, Vector3 facing)
         {
-            var combat = Find<PlayerCombat>();
-            Terrain ground = Terrain.activeTerrain;
-            var at = new Vector3(x, 0f, z);
-            at.y = ground.SampleHeight(at) + ground.transform.position.y + 1.1f;
-            combat.GetComponent<ThirdPersonController>().Warp(at);
+            var combat = WarpTo(new Vector3(x, 0f, z)).GetComponent<PlayerCombat>();
             combat.transform.rotation = Quaternion.LookRotation(facing);
             Frames(2);
             return combat;
@@ -177,7 +173,7 @@ namespace Torvono.Tests
             if (Fresh()) return;
             Start("-batchmode");
             EnemyAI enemy = CampEnemies()[0];
-            var combat = Stand(enemy.transform.position.x + 3f, enemy.transform.position.z, Vector3.left);
+            var combat = Stand(enemy.transform.position.x + 3f, enemy.transform.position.z, -Vector3.right);
             var health = combat.GetComponent<Health>();
             for (int i = 0; i < 200 && health.Current >= health.maxHealth; i++) Frames(1);
             Assert.True(health.Current < health.maxHealth, "never hit");

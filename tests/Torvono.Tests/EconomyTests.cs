@@ -14,17 +14,10 @@ namespace Torvono.Tests
     /// builder puts them, with the keys and clicks a player uses.</summary>
     public class EconomyTests : GameTest
     {
-        static GameObject Player => Find<ThirdPersonController>().gameObject;
-
-        static T At<T>(System.Func<T, bool> which) where T : Object =>
-            Object.FindObjectsByType<T>(FindObjectsSortMode.None).First(which);
-
         /// <summary>Setup: puts the player on the ground beside a place (the walk there is no job).</summary>
         internal static void Beside(Component place, Vector3 offset)
         {
-            Vector3 at = place.transform.position + offset;
-            at.y = Terrain.activeTerrain.SampleHeight(at) + Terrain.activeTerrain.transform.position.y + 1.1f;
-            Player.GetComponent<ThirdPersonController>().Warp(at);
+            WarpTo(place.transform.position + offset);
             Wait(0.3f);
         }
 

@@ -3,11 +3,13 @@
 // and its own data folder for saves and settings.
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.Loader;
 using Torvono.Core;
+using Torvono.Player;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -99,6 +101,24 @@ namespace Torvono.Tests
         protected static string Screen => EngineLoop.ScreenText();
 
         protected static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
+
+        /// <summary>The first T in the world that answers to which.</summary>
+        protected static T At<T>(Func<T, bool> which) where T : UnityEngine.Object =>
+            UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).First(which);
+
+        /// <summary>The player the scene builder made.</summary>
+        protected static ThirdPersonController Player => Find<ThirdPersonController>();
+
+        /// <summary>Setup: puts the player that high above the ground at x, z (the walk there is
+        /// not the job under test) and lets two frames pass.</summary>
+        protected static ThirdPersonController WarpTo(Vector3 at, float above = 1.1f)
+        {
+            Terrain ground = Terrain.activeTerrain;
+            at.y = ground.SampleHeight(at) + ground.transform.position.y + above;
+            Player.Warp(at);
+            Frames(2);
+            return Player;
+        }
 
         private sealed class Isolation : AssemblyLoadContext
         {

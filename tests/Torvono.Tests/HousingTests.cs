@@ -13,11 +13,6 @@ namespace Torvono.Tests
     /// rented and a pen bought, fed and collected from.</summary>
     public class HousingTests : GameTest
     {
-        static GameObject Player => Find<ThirdPersonController>().gameObject;
-
-        static T At<T>(System.Func<T, bool> which) where T : Object =>
-            Object.FindObjectsByType<T>(FindObjectsSortMode.None).First(which);
-
         [Fact]
         public void SmallHouseIsBuiltFromDeliveriesAndItsChestKeepsTheBag()
         {

@@ -12,23 +12,13 @@ namespace Torvono.Tests
     /// <summary>The player's interactor (the "[F]" prompt and F) and breath under water.</summary>
     public class InteractorTests : GameTest
     {
-        static ThirdPersonController Warp(Vector3 at, float above = 1.1f)
-        {
-            var player = Find<ThirdPersonController>();
-            Terrain ground = Terrain.activeTerrain;
-            at.y = ground.SampleHeight(at) + ground.transform.position.y + above;
-            player.Warp(at);
-            Frames(2);
-            return player;
-        }
-
         [Fact]
         public void FUsesTheNearestStationInRange()
         {
             if (Fresh()) return;
             Start("-batchmode");
             // Blacksmith at x 10 and Carpenter at x 14 (z -54): both within reach, the carpenter nearer.
-            Warp(new Vector3(12.6f, 0f, -54f));
+            WarpTo(new Vector3(12.6f, 0f, -54f));
             Press(Key.L);   // English prompts
             Assert.Contains("[F]  Use the Carpenter", Screen);
             Press(Key.F);
@@ -41,7 +31,7 @@ namespace Torvono.Tests
             if (Fresh()) return;
             Start("-batchmode");
             GatherNode palm = GatherNode.Nodes.First(n => n.kind == NodeKind.Palm && !n.special);
-            var player = Warp(palm.transform.position + new Vector3(1.5f, 0f, 0f));
+            var player = WarpTo(palm.transform.position + new Vector3(1.5f, 0f, 0f));
             Press(Key.L);
             Assert.Contains("[F]  Chop palm", Screen);
             Press(Key.F);
@@ -56,7 +46,7 @@ namespace Torvono.Tests
         {
             if (Fresh()) return;
             Start("-batchmode");
-            var player = Warp(new Vector3(0f, 0f, 100f), 3f);
+            var player = WarpTo(new Vector3(0f, 0f, 100f), 3f);
             var breath = player.GetComponent<Breath>();
             var health = player.GetComponent<Health>();
             EngineLoop.Press(Key.LeftCtrl);

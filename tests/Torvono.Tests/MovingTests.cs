@@ -11,8 +11,6 @@ namespace Torvono.Tests
     /// <summary>Getting about: on foot, back to a checkpoint, discovering places and travelling by the map.</summary>
     public class MovingTests : GameTest
     {
-        static ThirdPersonController Player => Find<ThirdPersonController>();
-
         static Vector3 Ground(float x, float z)
         {
             Terrain ground = Terrain.activeTerrain;

@@ -377,7 +377,7 @@ namespace UnityEngine
 
         internal IReadOnlyList<Transform> Children => _children;
 
-        public Transform parent
+        internal Transform parent
         {
             get => _parent;
             set => SetParent(value, true);
@@ -491,8 +491,6 @@ namespace UnityEngine
             if (!wasActive && nowActive) gameObject.Activate();
             else if (wasActive && !nowActive) gameObject.Deactivate();
         }
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetPositionAndRotation(Vector3 worldPosition, Quaternion worldRotation)
         {

@@ -37,12 +37,10 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The mouse cursor: locked or free, shown or hidden; there is nothing to draw it on.</summary>
+    /// <summary>The mouse cursor: locked or free; there is nothing to draw it on.</summary>
     public static class Cursor
     {
         public static CursorLockMode lockState { get; set; }
-
-        public static bool visible { get; set; } = true;
 
         public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode)
         {
