@@ -356,7 +356,7 @@ namespace Torvono.Game
             GameObject houses = Empty("Old Town Houses", Vector3.zero);
             for (int i = 0; i < 12; i++)
             {
-                Vector3 at = Ring(i, 12, 44f) + new Vector3(0f, 0f, 0f);
+                Vector3 at = Ring(i, 12, 44f);
                 if (Mathf.Abs(at.x) < 12f) continue;   // the lanes north and south stay open
                 Block("House " + (i + 1), OnGround(at), new Vector3(7f, 3.5f, 7f), Mud, houses.transform);
             }
@@ -500,7 +500,7 @@ namespace Torvono.Game
             Color hide = kind == 0 ? new Color(0.55f, 0.45f, 0.3f) : kind == 1 ? new Color(0.4f, 0.35f, 0.45f) : new Color(0.3f, 0.3f, 0.3f);
             GameObject body = Empty("Body", go.transform.position, go.transform);
             var rig = body.AddComponent<CreatureRig>();
-            rig.motion = kind == 1 ? CreatureRig.Motion.Walk : kind == 2 ? CreatureRig.Motion.Float : CreatureRig.Motion.Walk;
+            rig.motion = kind == 2 ? CreatureRig.Motion.Float : CreatureRig.Motion.Walk;
             rig.body = body.transform;
             Part("Torso", PrimitiveType.Capsule, body.transform, Vector3.zero, new Vector3(0.9f, 0.8f, 0.9f), hide);
             Part("Head", PrimitiveType.Sphere, body.transform, new Vector3(0f, 0.9f, 0.3f), Vector3.one * 0.6f, hide);

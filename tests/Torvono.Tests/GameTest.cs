@@ -41,6 +41,10 @@ namespace Torvono.Tests
                 Type type = world.LoadFromAssemblyPath(GetType().Assembly.Location).GetType(GetType().FullName);
                 MethodInfo body = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 body.Invoke(Activator.CreateInstance(type), null);
+                // A script that threw is a broken job even when the test's own checks held.
+                var errors = (System.Collections.Generic.List<string>)world.Assemblies.First(a => a.GetName().Name == "UnityEngine")
+                    .GetType("UnityEngine.EngineLoop").GetField("Errors").GetValue(null);
+                Assert.Empty(errors);
             }
             catch (TargetInvocationException e)
             {

@@ -22,7 +22,7 @@ namespace UnityEngine
         private static bool _quitRequested;
 
         /// <summary>The arguments the game was started with.</summary>
-        public static string[] Arguments { get; private set; } = new string[0];
+        internal static string[] Arguments { get; private set; } = new string[0];
 
         /// <summary>Set once the game has quit; the loop runs no more frames.</summary>
         public static bool HasQuit { get; private set; }
