@@ -91,7 +91,7 @@ namespace Torvono.Tests
         public void TheCreatorDressesThePlayersModel()
         {
             if (Fresh()) return;
-            Start("-torvonoUpdateUrl", "http://127.0.0.1:9/version.json");
+            Start("-torvonoUpdateUrl", NoUpdates);
             Click("Play without an account");
             Wait(0.2f);
             Click("Woman");

@@ -98,7 +98,7 @@ namespace Torvono.Tests
         }
 
         static void StartWithCloud() =>
-            Start("-torvonoCloudUrl", (string)AppDomain.CurrentDomain.GetData(Cloud.UrlKey), "-torvonoUpdateUrl", "http://127.0.0.1:9/version.json");
+            Start("-torvonoCloudUrl", (string)AppDomain.CurrentDomain.GetData(Cloud.UrlKey), "-torvonoUpdateUrl", NoUpdates);
 
         /// <summary>Types each text into the fields 1, 2, ... in turn.</summary>
         static void Fill(params string[] texts)
@@ -108,19 +108,6 @@ namespace Torvono.Tests
                 Assert.True(EngineLoop.Type(i + 1, texts[i]), Screen);
                 Frames(1);
             }
-        }
-
-        /// <summary>Runs frames until the condition holds, for at most 20 s of real time: the
-        /// servers answer on other threads, in real time.</summary>
-        static void Until(Func<bool> done)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.Elapsed.TotalSeconds < 20)
-            {
-                Frames(1);
-                Thread.Sleep(5);
-            }
-            Assert.True(done(), Screen);
         }
 
         /// <summary>The last code the stand-in printed for that address.</summary>

@@ -2,12 +2,14 @@
 // copies of the engine and the game (a new AssemblyLoadContext, so no static state carries over)
 // and its own data folder for saves and settings.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.Loader;
+using System.Threading;
 using Torvono.Core;
 using Torvono.Player;
 using UnityEngine;
@@ -20,6 +22,10 @@ namespace Torvono.Tests
 {
     public abstract class GameTest
     {
+        /// <summary>An update address on this machine where nothing answers, for starts without
+        /// -batchmode: no run may ask the fixed address the game names.</summary>
+        protected const string NoUpdates = "http://127.0.0.1:9/version.json";
+
         /// <summary>Outside a world: runs the calling test again inside a fresh one and returns
         /// true, so the caller returns. Inside the world: false, and the test goes on.</summary>
         protected bool Fresh([CallerMemberName] string test = "") => Fresh(test, NewDataFolder());
@@ -100,6 +106,19 @@ namespace Torvono.Tests
         {
             Assert.True(EngineLoop.Click(text), "no button: " + text + "\n" + EngineLoop.ScreenText());
             Frames(2);
+        }
+
+        /// <summary>Runs frames until the condition holds, for at most 30 s of real time (servers
+        /// and the music renderer answer on other threads), then asserts it.</summary>
+        protected static void Until(Func<bool> done)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done() && clock.Elapsed.TotalSeconds < 30)
+            {
+                Frames(1);
+                Thread.Sleep(5);
+            }
+            Assert.True(done(), Screen);
         }
 
         protected static string Screen => EngineLoop.ScreenText();

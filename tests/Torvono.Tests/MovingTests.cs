@@ -11,13 +11,6 @@ namespace Torvono.Tests
     /// <summary>Getting about: on foot, back to a checkpoint, discovering places and travelling by the map.</summary>
     public class MovingTests : GameTest
     {
-        static Vector3 Ground(float x, float z)
-        {
-            Terrain ground = Terrain.activeTerrain;
-            var at = new Vector3(x, 0f, z);
-            return new Vector3(x, ground.SampleHeight(at) + ground.transform.position.y + 1.1f, z);
-        }
-
         static float Flat(Vector3 a, Vector3 b) => Vector2.Distance(new Vector2(a.x, a.z), new Vector2(b.x, b.z));
 
         /// <summary>W walks, Shift with it runs faster, Space lifts the player about jumpHeight and lands.</summary>
@@ -61,7 +54,7 @@ namespace Torvono.Tests
             Start("-batchmode");
             ThirdPersonController player = Player;
             Transform checkpoint = GameObject.Find("Checkpoint 1").transform;
-            player.Warp(Ground(checkpoint.position.x, checkpoint.position.z - 4f));
+            WarpTo(checkpoint.position + Vector3.back * 4f);
             Hold(Key.W, 1f);
             Assert.Contains("Checkpoint saved", Screen);
             Vector3 saved = checkpoint.position + Vector3.up;
@@ -86,7 +79,7 @@ namespace Torvono.Tests
             Start("-batchmode");
             PlayerStats stats = Find<PlayerStats>();
             World.Waypoint shore = World.WaypointNamed("The Shore");
-            Player.Warp(Ground(shore.Position.x, shore.Position.z - 26f));
+            WarpTo(shore.Position + Vector3.back * 26f);
             Wait(0.5f);
             Assert.False(Explorer.Instance.Knows(shore.Name));
             Hold(Key.W, 2f);

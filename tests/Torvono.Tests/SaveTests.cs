@@ -12,7 +12,6 @@ namespace Torvono.Tests
     /// <summary>Saving with F5 and the next start of the game loading it back.</summary>
     public class SaveTests : GameTest
     {
-        const string NoUpdates = "http://127.0.0.1:9/version.json";
         static readonly Vector3 BySaleh = new Vector3(4f, 0f, -38.5f);
 
         [Fact]
@@ -31,7 +30,7 @@ namespace Torvono.Tests
             Click("Start your journey");
             Press(Key.Digit2);
             var player = Find<PlayerStats>();
-            player.GetComponent<ThirdPersonController>().Warp(Ground(BySaleh));
+            WarpTo(BySaleh);
             Wait(0.3f);
             Press(Key.F);
             for (int i = 0; i < 4; i++) Press(Key.F);
@@ -55,12 +54,6 @@ namespace Torvono.Tests
             Assert.Equal(QuestManager.Step.PracticeOnDummies, QuestManager.Instance.Current);
             Vector3 at = player.transform.position;
             Assert.True(Mathf.Abs(at.x - BySaleh.x) < 0.5f && Mathf.Abs(at.z - BySaleh.z) < 0.5f, "at " + at);
-        }
-
-        static Vector3 Ground(Vector3 at)
-        {
-            Terrain ground = Terrain.activeTerrain;
-            return new Vector3(at.x, ground.SampleHeight(at) + ground.transform.position.y + 1.1f, at.z);
         }
     }
 }

@@ -10,7 +10,6 @@ namespace Torvono.Tests
     /// <summary>The start and the screens around play: the opening screens, the HUD, options, the pause menu.</summary>
     public class StartTests : GameTest
     {
-        const string NoUpdates = "http://127.0.0.1:9/version.json";
 
         /// <summary>A start with the opening screens, through them as a new player goes.</summary>
         static void StartAsNewPlayer(string name)

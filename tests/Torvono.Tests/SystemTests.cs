@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using Torvono.Audio;
 using Torvono.Net;
 using Torvono.Player;
@@ -13,7 +12,6 @@ namespace Torvono.Tests
     /// <summary>The music, the screenshot tour and hosting a game, each from a start of its own.</summary>
     public class SystemTests : GameTest
     {
-        const string NoUpdates = "http://127.0.0.1:9/version.json";
 
         static string DataFolder => Environment.GetEnvironmentVariable("TORVONO_DATA_DIR");
 
@@ -30,10 +28,7 @@ namespace Torvono.Tests
             Assert.Equal("town.wav", music.ActiveSource.clip.name);
             Assert.True(music.ActiveSource.isPlaying);
 
-            Terrain ground = Terrain.activeTerrain;
-            var home = new Vector3(-40f, 0f, -66f);
-            home.y = ground.SampleHeight(home) + ground.transform.position.y + 1.1f;
-            Find<ThirdPersonController>().Warp(home);
+            WarpTo(new Vector3(-40f, 0f, -66f));
             Until(() => music.Playing == Track.Outside);
             Assert.Equal(Track.Outside, music.Playing);
             Assert.NotEqual("town.wav", music.ActiveSource.clip.name);
@@ -77,17 +72,6 @@ namespace Torvono.Tests
             Click("Stop hosting");
             Assert.Equal("Offline", NetSession.Instance.Status);
             Assert.False(NetSession.IsOnline);
-        }
-
-        /// <summary>Runs frames until the condition holds, giving the music renderer's thread real
-        /// time too; at most about half a minute.</summary>
-        static void Until(Func<bool> condition)
-        {
-            for (int i = 0; i < 3000 && !condition(); i++)
-            {
-                Frames(1);
-                Thread.Sleep(10);
-            }
         }
 
         static void WriteWav(string path, int rate, float seconds)
