@@ -16,7 +16,7 @@ namespace UnityEngine
 
         public string name
         {
-            get => this is Component c && c.gameObject is GameObject go && !ReferenceEquals(go, this) ? go.name : _name;
+            get => this is Component c && c.gameObject is GameObject go ? go.name : _name;
             set
             {
                 if (this is Component c && !ReferenceEquals(c.gameObject, null)) c.gameObject.name = value;
@@ -76,8 +76,9 @@ namespace UnityEngine
             {
                 if (go.IsDestroyed || !go.ActiveInHierarchy) continue;
                 if (go is T self) { yield return self; continue; }
-                foreach (Component c in go.Components.ToArray())
-                    if (c is T t && !c.IsDestroyed) yield return t;
+                IReadOnlyList<Component> parts = go.Components;
+                for (int i = 0; i < parts.Count; i++)
+                    if (parts[i] is T t && !parts[i].IsDestroyed) yield return t;
             }
         }
 
@@ -427,6 +428,22 @@ namespace UnityEngine
 
         /// <summary>The scale in the world, ignoring any skew from rotated parents.</summary>
         internal Vector3 lossyScale => _parent is null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
+
+        /// <summary>The world position, rotation and scale in one walk up the parents.</summary>
+        internal void WorldPose(out Vector3 position, out Quaternion rotation, out Vector3 scale)
+        {
+            if (_parent is null)
+            {
+                position = _localPosition;
+                rotation = _localRotation;
+                scale = _localScale;
+                return;
+            }
+            _parent.WorldPose(out Vector3 p, out Quaternion q, out Vector3 s);
+            position = p + q * Vector3.Scale(s, _localPosition);
+            rotation = q * _localRotation;
+            scale = Vector3.Scale(s, _localScale);
+        }
 
         internal Vector3 TransformPoint(Vector3 local)
         {
