@@ -104,12 +104,20 @@ static class Program
                 break;
             case "click":
                 string text = line.Substring(line.IndexOf(' ') + 1).Trim();
-                if (!EngineLoop.Click(text)) Console.WriteLine($"no button: {text}");
+                int nth = 1;
+                if (words.Length > 2 && int.TryParse(words[1], NumberStyles.None, CultureInfo.InvariantCulture, out int n))
+                    (nth, text) = (n, words[2]);
+                if (!EngineLoop.Click(text, nth)) Console.WriteLine($"no button: {text}");
                 busyFrame = frame + 2;
                 break;
             case "type":
                 if (!EngineLoop.Type(int.Parse(words[1], CultureInfo.InvariantCulture), words.Length > 2 ? words[2] : ""))
                     Console.WriteLine($"no field: {words[1]}");
+                busyFrame = frame + 1;
+                break;
+            case "slide":
+                if (!EngineLoop.Slide(int.Parse(words[1], CultureInfo.InvariantCulture), Number(words[2])))
+                    Console.WriteLine($"no slider: {words[1]}");
                 busyFrame = frame + 1;
                 break;
             case "wait":

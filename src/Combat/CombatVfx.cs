@@ -167,7 +167,7 @@ namespace Torvono.Combat
             return name;
         }
 
-        static void HealPlayersAround(Vector3 at, float radius, float amount)
+        public static void HealPlayersAround(Vector3 at, float radius, float amount)
         {
             // Heal the players here, then let the rest of the party know so it reaches theirs.
             HealLocalPlayersAround(at, radius, amount);

@@ -98,7 +98,8 @@ namespace Torvono.Game
 
         public bool Save()
         {
-            if (!Automatic) return false;
+            // Before the first load the world is still blank; writing it would replace the save.
+            if (!Automatic || !_loaded) return false;
             try
             {
                 SaveData data = Capture();

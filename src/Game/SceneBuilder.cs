@@ -259,6 +259,7 @@ namespace Torvono.Game
             game.AddComponent<WorldMapView>();
             game.AddComponent<PlayerAccount>();
             game.AddComponent<MusicDirector>();
+            game.AddComponent<EnvironmentRefresh>();
 
             var vfx = game.AddComponent<CombatVfx>();
             vfx.seaFields = Fields(FieldType.Sea, Sea);

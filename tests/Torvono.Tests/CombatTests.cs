@@ -138,6 +138,44 @@ namespace Torvono.Tests
         }
 
         [Fact]
+        public void NahhamBeatsHealAfterASeaComboAndBurnAfterASunCombo()
+        {
+            if (Fresh()) return;
+            Start("-batchmode");
+            ChooseClass(Key.Digit2);
+            var buffs = Find<Buffs>();
+            var dummy = Dummies()[2].dummy;
+            float taken = 0f;
+            dummy.Damaged += (amount, source) => taken += amount;
+            Stand(-12.5f, -30f, Vector3.right);
+            Press(Key.Digit1);
+            float plain = taken;
+            Assert.True(plain > 0f, "a plain beat missed");
+            Wait(0.6f);
+
+            var health = Stand(-30f, -40f, Vector3.back).GetComponent<Health>();
+            health.TakeDamage(60f, null);
+            Press(Key.Digit2);
+            Press(Key.Digit1);
+            Assert.True(buffs.Has(Buffs.Kind.HealingBeats));
+            Stand(-12.5f, -30f, Vector3.back);
+            Wait(0.6f);
+            float before = health.Current;
+            Press(Key.Digit1);
+            Assert.True(health.Current >= before + 10f, "Healing Beats: " + before + " to " + health.Current);
+
+            Wait(0.6f);
+            Press(Key.Digit3);
+            Press(Key.Digit1);
+            Assert.True(buffs.Has(Buffs.Kind.BurningBeats));
+            Stand(-12.5f, -30f, Vector3.right);
+            Wait(0.6f);
+            taken = 0f;
+            Press(Key.Digit1);
+            Assert.True(taken > plain, "Burning Beats: " + taken + " against " + plain);
+        }
+
+        [Fact]
         public void NokhathaHaulsInAndBraceStrikesBack()
         {
             if (Fresh()) return;

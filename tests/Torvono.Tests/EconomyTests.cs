@@ -86,17 +86,21 @@ namespace Torvono.Tests
             var bag = Player.GetComponent<Inventory>();
             var stats = Player.GetComponent<PlayerStats>();
             bag.Add(Item.PalmWood, 10);
+            bag.Add(Item.CoralStone, 4);
             Beside(At<TradingPost>(p => p.townName == "Al-Qibla"), new Vector3(0f, 0f, -2f));
 
             Press(Key.F);
+            Click("All", 2);
+            Assert.Equal((10, 0), (bag.Count(Item.PalmWood), bag.Count(Item.CoralStone)));
+            Assert.Equal(12, stats.Rupees);
             Click("All");
             Assert.Equal(0, bag.Count(Item.PalmWood));
-            Assert.Equal(20, stats.Rupees);
+            Assert.Equal(32, stats.Rupees);
 
             Click("Buy");
             ClickInRow("Dates", "+10");
-            Assert.Equal(2, bag.Count(Item.Dates));
-            Assert.Equal(6, stats.Rupees);
+            Assert.Equal(4, bag.Count(Item.Dates));
+            Assert.Equal(4, stats.Rupees);
         }
 
         [Fact]

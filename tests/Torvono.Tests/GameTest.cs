@@ -102,9 +102,9 @@ namespace Torvono.Tests
             Frames(1);
         }
 
-        protected static void Click(string text)
+        protected static void Click(string text, int nth = 1)
         {
-            Assert.True(EngineLoop.Click(text), "no button: " + text + "\n" + EngineLoop.ScreenText());
+            Assert.True(EngineLoop.Click(text, nth), "no button: " + text + "\n" + EngineLoop.ScreenText());
             Frames(2);
         }
 

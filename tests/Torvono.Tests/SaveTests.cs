@@ -1,3 +1,4 @@
+using System.IO;
 using Torvono.Core;
 using Torvono.Game;
 using Torvono.Gathering;
@@ -20,6 +21,14 @@ namespace Torvono.Tests
             string folder = NewDataFolder();
             RunInWorld(nameof(PlayAndSave), folder);
             RunInWorld(nameof(StartAgain), folder);
+        }
+
+        [Fact]
+        public void HostingFromTheCommandLineLoadsTheSaveFirst()
+        {
+            string folder = NewDataFolder();
+            RunInWorld(nameof(PlayAndSave), folder);
+            RunInWorld(nameof(StartHosting), folder);
         }
 
         void PlayAndSave()
@@ -54,6 +63,18 @@ namespace Torvono.Tests
             Assert.Equal(QuestManager.Step.PracticeOnDummies, QuestManager.Instance.Current);
             Vector3 at = player.transform.position;
             Assert.True(Mathf.Abs(at.x - BySaleh.x) < 0.5f && Mathf.Abs(at.z - BySaleh.z) < 0.5f, "at " + at);
+        }
+
+        void StartHosting()
+        {
+            Start("-torvonoUpdateUrl", NoUpdates, "-torvonoHost");
+            Wait(0.2f);
+            Assert.Contains("Hosting", Screen);
+            Assert.Contains("Level  2", Screen);
+            Assert.Contains(PlayerStats.FormatMoney(345 + World.LevelUpGift), Screen);
+            string file = File.ReadAllText(SaveSystem.Instance.Path);
+            Assert.Contains("\"level\": 2,", file);
+            Assert.Contains($"\"rupees\": {345 + World.LevelUpGift},", file);
         }
     }
 }

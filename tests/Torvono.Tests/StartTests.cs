@@ -41,7 +41,7 @@ namespace Torvono.Tests
             Assert.Equal(PlayerClass.Nahham, Find<PlayerCombat>().CurrentClass);
         }
 
-        /// <summary>An option clicked in the options screen (P) is still set at the next start.</summary>
+        /// <summary>An option clicked and a slider moved in the options screen (P) are still set at the next start.</summary>
         [Fact]
         public void OptionsAreKeptAtTheNextStart()
         {
@@ -54,6 +54,9 @@ namespace Torvono.Tests
         {
             Start("-batchmode");
             Press(Key.P);
+            Assert.True(EngineLoop.Slide(1, 0.4f), Screen);
+            Frames(2);
+            Assert.Contains("slider 1: 0.4\nlabel: 40%", Screen);
             Click("Display");
             Click("Centered (16:9)");
             Assert.Contains("button: Full width", Screen);
@@ -65,6 +68,7 @@ namespace Torvono.Tests
         {
             Start("-batchmode");
             Press(Key.P);
+            Assert.Contains("slider 1: 0.4\nlabel: 40%", Screen);
             Click("Display");
             Assert.Contains("button: Full width", Screen);
             Assert.False(GameSettings.CenterUi);

@@ -14,9 +14,13 @@ namespace UnityEngine
         /// <summary>The text field (numbered from 1 in draw order) that gets TypeText this frame; 0 for none.</summary>
         internal static int TypeField;
         internal static string TypeText;
+        /// <summary>The slider (numbered from 1 in draw order) that returns SlideValue this frame; 0 for none.</summary>
+        internal static int SlideSlider;
+        internal static float SlideValue;
         private static bool _clickPending;
         private static int _controls;
         private static int _fields;
+        private static int _sliders;
 
         public static Color color { get; set; } = Color.white;
 
@@ -36,6 +40,7 @@ namespace UnityEngine
             _clickPending = click;
             _controls = 0;
             _fields = 0;
+            _sliders = 0;
         }
 
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", position, text);
@@ -67,10 +72,12 @@ namespace UnityEngine
             return password;
         }
 
-        /// <summary>Nothing drags it here, so it keeps its value.</summary>
+        /// <summary>Its value, or the one slid to this frame, kept within its limits.</summary>
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
         {
             _controls++;
+            if (++_sliders == SlideSlider && enabled)
+                value = Mathf.Clamp(SlideValue, Math.Min(leftValue, rightValue), Math.Max(leftValue, rightValue));
             Record("slider", position, value.ToString("0.###", CultureInfo.InvariantCulture));
             return value;
         }

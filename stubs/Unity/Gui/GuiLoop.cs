@@ -41,6 +41,7 @@ namespace UnityEngine
         {
             _drawn = new List<DrawnControl>(GUI.Frame);
             GUI.TypeField = 0;
+            GUI.SlideSlider = 0;
             var labels = _drawn.Where(d => d.Kind == "label" && d.Text.Length > 0).ToList();
             foreach (DrawnControl button in _drawn)
                 if (button.Kind == "button" && button.Text.Length == 0)
@@ -51,15 +52,19 @@ namespace UnityEngine
             ScreenCapture.Pending.Clear();
         }
 
-        /// <summary>A left click on the first button drawn last frame whose text (or, for one
-        /// without text, the labels on it) contains that text, any case: the pointer goes to its
-        /// centre and the button goes down on the next frame. False if there is none.</summary>
-        public static bool Click(string text)
+        /// <summary>A left click on the Nth button drawn last frame (from 1, in draw order) whose text
+        /// (or, for one without text, the labels on it) is that text, any case; with none such, the
+        /// Nth that contains it. The pointer goes to its centre and the button goes down on the next
+        /// frame. False if there is none.</summary>
+        public static bool Click(string text, int nth = 1)
         {
-            DrawnControl target = _drawn.FirstOrDefault(d => d.Kind == "button"
-                && (d.Text.Length > 0 ? d.Text : d.Under).Contains(text, StringComparison.OrdinalIgnoreCase));
-            if (target == null) return false;
-            ClickAt(target.Rect.center);
+            var buttons = _drawn.Where(d => d.Kind == "button")
+                .Select(d => (control: d, text: d.Text.Length > 0 ? d.Text : d.Under)).ToList();
+            var exact = buttons.Where(b => b.text.Equals(text, StringComparison.OrdinalIgnoreCase)).ToList();
+            var matches = exact.Count > 0
+                ? exact : buttons.Where(b => b.text.Contains(text, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (nth < 1 || matches.Count < nth) return false;
+            ClickAt(matches[nth - 1].control.Rect.center);
             return true;
         }
 
@@ -73,16 +78,28 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>What the last completed frame shows: a line per label, button and text field
-        /// in draw order, fields numbered; empty labels and buttons without text are left out.</summary>
+        /// <summary>Sets slider N (from 1, as ScreenText numbers them): on the next frame it returns
+        /// that value, within its limits, in place of its own. False if there is none.</summary>
+        public static bool Slide(int slider, float value)
+        {
+            if (slider < 1 || _drawn.Count(d => d.Kind == "slider") < slider) return false;
+            GUI.SlideSlider = slider;
+            GUI.SlideValue = value;
+            return true;
+        }
+
+        /// <summary>What the last completed frame shows: a line per label, button, text field and
+        /// slider in draw order, fields and sliders numbered; empty labels and buttons without text
+        /// are left out.</summary>
         public static string ScreenText()
         {
             var lines = new List<string>();
-            int fields = 0;
+            int fields = 0, sliders = 0;
             foreach (DrawnControl d in _drawn)
             {
                 string text = d.Text.Replace("\r", "").Replace('\n', ' ');
                 if (d.Kind == "field") lines.Add($"field {++fields}: {text}");
+                else if (d.Kind == "slider") lines.Add($"slider {++sliders}: {text}");
                 else if ((d.Kind == "label" || d.Kind == "button") && text.Length > 0) lines.Add(d.Kind + ": " + text);
             }
             return string.Join("\n", lines);
