@@ -283,17 +283,19 @@ namespace Torvono.Player
             Swing(0.45f, step);
             Vector3 from = transform.position;
             Vector3 at = Ahead(Aim(14f), 14f);
+            // The boom reaches further than a beat.
+            float reach = step == 2 ? 2.5f : 0.6f;
             // A field's combo rides on the beats: a sea field's heal round the drummer, a sun field's
             // burn on what they hit.
             if (_buffs.Has(Buffs.Kind.HealingBeats)) CombatVfx.HealPlayersAround(from, 4f, 10f);
             if (_buffs.Has(Buffs.Kind.BurningBeats))
-                CombatUtil.HitArc(at, transform.forward, step == 2 ? 2.5f : 0.6f, 180f, 8f, _health.team, gameObject, false);
+                CombatUtil.HitArc(at, transform.forward, reach, 180f, 8f, _health.team, gameObject, false);
             if (step == 2)
             {
-                Blast(at, 2.5f, 14f);
+                Blast(at, reach, 14f);
                 return;
             }
-            CombatUtil.HitArc(at, transform.forward, 0.6f, 180f, Damage(9f), _health.team, gameObject);
+            CombatUtil.HitArc(at, transform.forward, reach, 180f, Damage(9f), _health.team, gameObject);
             CombatVfx.TryCombo(Finisher.Projectile, at, gameObject, from);
         }
 
