@@ -30,11 +30,14 @@ namespace Torvono.Account
         public static Action<string> OpenBrowser = Application.OpenURL;
         public const float TimeoutSeconds = 180f;
 
-        const string DonePage =
+        const string PageTop =
             "<!doctype html><html><head><meta charset=\"utf-8\"><title>Torvono</title></head>" +
             "<body style=\"font-family:sans-serif;background:#0b1418;color:#f2e2b8;text-align:center;padding-top:80px\">" +
-            "<h1>Torvono &middot; &#1575;&#1604;&#1583;&#1575;&#1606;&#1577;</h1>" +
+            "<h1>Torvono &middot; &#1575;&#1604;&#1583;&#1575;&#1606;&#1577;</h1>";
+        const string DonePage = PageTop +
             "<p>You're logged in. You can close this tab and go back to the game.</p></body></html>";
+        const string NotDonePage = PageTop +
+            "<p>You're not logged in. Close this tab and try again in the game.</p></body></html>";
 
         public static string RandomUrlSafe(int bytes)
         {
@@ -91,7 +94,7 @@ namespace Torvono.Account
         // Reads one HTTP request off a freshly accepted client. Kept accepting until a
         // request that actually looks like ours arrives -- the browser's favicon probe
         // lands on the same port and must not end the sign-in.
-        static string Answer(TcpListener listener)
+        static string Answer(TcpListener listener, string state)
         {
             using (TcpClient client = listener.AcceptTcpClient())
             using (NetworkStream stream = client.GetStream())
@@ -106,7 +109,8 @@ namespace Torvono.Account
                     stream.Write(nf, 0, nf.Length);
                     return null;
                 }
-                byte[] body = Encoding.UTF8.GetBytes(DonePage);
+                var (code, gotState, _) = ParseCallback(first);
+                byte[] body = Encoding.UTF8.GetBytes(code != null && gotState == state ? DonePage : NotDonePage);
                 byte[] head = Encoding.ASCII.GetBytes(
                     "HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: "
                     + body.Length + "\r\nConnection: close\r\n\r\n");
@@ -165,7 +169,7 @@ namespace Torvono.Account
                     foreach (var l in listeners)
                     {
                         try { if (!l.Pending()) continue; any = true;
-                              string got = Answer(l);
+                              string got = Answer(l, state);
                               if (got != null) { requestLine = got; watcher.Set(); return; } }
                         catch { }
                     }

@@ -472,12 +472,16 @@ public class PlayerAccount : MonoBehaviour {
         // upload.
         var body = _pendingUpload;
         _pendingUpload = null;
+        bool sent = false;
         if (_creds != null && body != null) {
             using var r = S3Request("PUT", System.Text.Encoding.UTF8.GetBytes(body));
             yield return r.SendWebRequest();
-            if (r.result != UnityWebRequest.Result.Success)
+            sent = r.result == UnityWebRequest.Result.Success;
+            if (!sent)
                 Debug.LogWarning("[Torvono] Cloud save upload: " + r.error + " " + r.downloadHandler.text);
         }
+        // A save that didn't go up waits again, unless a newer one came in meanwhile.
+        if (!sent && LoggedIn) _pendingUpload ??= body;
         // Set on failure too, so a failed upload is tried again only after a full wait.
         _nextUpload = Time.realtimeSinceStartup + uploadEverySeconds;
         _uploading = false;

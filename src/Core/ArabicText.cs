@@ -167,10 +167,13 @@ namespace Torvono.Core
                 {
                     int k = j;
                     // A joiner joins the run only if another Latin or digit unit follows it in
-                    // visual order, so "12:30" stays one run.
+                    // visual order, so "12:30" stays one run; a space joins it only between two
+                    // Latin letters, so the words of an English phrase keep their order.
                     while (k < visual.Count && visual[k].Length > 0 &&
                            (IsLeftToRight(visual[k][0]) ||
-                            (IsJoiner(visual[k][0]) && k + 1 < visual.Count && visual[k + 1].Length > 0 && IsLeftToRight(visual[k + 1][0]))))
+                            (IsJoiner(visual[k][0]) && k + 1 < visual.Count && visual[k + 1].Length > 0 && IsLeftToRight(visual[k + 1][0])) ||
+                            (visual[k][0] == ' ' && char.IsLetter(visual[k - 1][0]) && k + 1 < visual.Count && visual[k + 1].Length > 0
+                             && IsLeftToRight(visual[k + 1][0]) && char.IsLetter(visual[k + 1][0]))))
                         k++;
                     // Appending the run backwards restores left-to-right order inside Arabic that
                     // has been flipped to visual order.

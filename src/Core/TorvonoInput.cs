@@ -208,7 +208,7 @@ namespace Torvono.Core
             get
             {
                 if (GameplayBlocked) return 0f;
-                var kb = Keyboard.current; if (kb == null) return 0f;
+                var kb = Keyboard.current; if (kb == null || TypingText) return 0f;
                 // Holding Q and E together cancels to 0.
                 return (kb.eKey.isPressed ? 1f : 0f) - (kb.qKey.isPressed ? 1f : 0f);
             }
@@ -252,7 +252,7 @@ namespace Torvono.Core
             {
                 Vector2 v = Vector2.zero;
                 var kb = Keyboard.current;
-                if (kb != null)
+                if (kb != null && !TypingText)
                 {
                     v.x = ((kb.dKey.isPressed || kb.rightArrowKey.isPressed) ? 1f : 0f)
                         - ((kb.aKey.isPressed || kb.leftArrowKey.isPressed) ? 1f : 0f);
@@ -272,13 +272,13 @@ namespace Torvono.Core
             }
         }
         static bool RawJumpPressed => KeyDown(Key.Space) || (Pad != null && Pad.buttonSouth.wasPressedThisFrame);
-        static bool RawSprintHeld => (Keyboard.current != null && Keyboard.current.leftShiftKey.isPressed)
+        static bool RawSprintHeld => (!TypingText && Keyboard.current != null && Keyboard.current.leftShiftKey.isPressed)
                                   || (Pad != null && Pad.leftStickButton.isPressed);
         static bool RawAttackHeld =>
-            // The left mouse button attacks only in twin-stick mode; 1 and the
+            // The left mouse button attacks only in twin-stick mode; 1 (unless typing) and the
             // pad's west button always do.
             (!ClassicMouse && Mouse.current != null && Mouse.current.leftButton.isPressed)
-            || (Keyboard.current != null && Keyboard.current.digit1Key.isPressed)
+            || (!TypingText && Keyboard.current != null && Keyboard.current.digit1Key.isPressed)
             || (Pad != null && Pad.buttonWest.isPressed);
 
         static bool RawSkill2Pressed => KeyDown(Key.Digit2) || (Pad != null && Pad.buttonNorth.wasPressedThisFrame);

@@ -10,7 +10,7 @@ namespace Torvono.Core
         /// Update manifest locations, tried in order.
         public static readonly string[] UpdateManifestUrls = {
             "https://updates.example/game/version.json",
-            "http://203.0.113.10/game/version.json",        // fallback
+            "https://203.0.113.10/game/version.json",        // fallback
         };
 
         public const string UpdateManifestUrl = "https://updates.example/game/version.json";

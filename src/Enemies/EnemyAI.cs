@@ -241,7 +241,12 @@ namespace Torvono.Enemies
             _cc.enabled = true;
             // A pull interrupts a wind-up.
             if (_state == State.Windup) { ShowTelegraph(0f); _state = State.Recover; _timer = recover; }
-            else if (_state == State.Idle || _state == State.Return) _state = State.Chase;
+            else if (_state == State.Idle || _state == State.Return)
+            {
+                // It goes for the player nearest the point it was dragged to.
+                _target = PlayerTargets.Nearest(point, leashRadius);
+                if (_target != null) _state = State.Chase;
+            }
         }
 
         void Strike()

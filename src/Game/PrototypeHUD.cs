@@ -2392,7 +2392,8 @@ namespace Torvono.Game
         private static string FormatTime(float seconds)
         {
             int minutes = (int)(seconds / 60f);
-            float rest = seconds - minutes * 60f;
+            // Cut to tenths, not rounded, so 59.97 s shows 59.9 and never 60.0.
+            float rest = (int)((seconds - minutes * 60f) * 10f) / 10f;
             return $"{minutes:00}:{rest:00.0}";
         }
     }

@@ -172,6 +172,11 @@ namespace Torvono.Game
             string resolved = System.Uri.TryCreate(path, UriKind.Absolute, out System.Uri verbatim)
                 ? verbatim.AbsoluteUri
                 : new System.Uri(new System.Uri(ManifestUrl), path).AbsoluteUri;
+            // The file is installed over the game: it comes over HTTPS, or from the same server
+            // as the manifest, never over plain HTTP from elsewhere.
+            if (!resolved.StartsWith("https://")
+                && new System.Uri(resolved).GetLeftPart(UriPartial.Authority) != new System.Uri(ManifestUrl).GetLeftPart(UriPartial.Authority))
+                return null;
 
             return resolved + (resolved.Contains("?") ? "&" : "?") + "v=" + Uri.EscapeDataString(Latest.version);
         }
@@ -262,8 +267,9 @@ namespace Torvono.Game
                 "$tmp = Join-Path $env:TEMP 'TorvonoUpdate'\r\n" +
                 "Remove-Item $tmp -Recurse -Force -ErrorAction SilentlyContinue\r\n" +
                 $"Expand-Archive -LiteralPath '{PsQuote(zip)}' -DestinationPath $tmp -Force\r\n" +
-                "$src = Get-ChildItem $tmp -Directory | Select-Object -First 1\r\n" +
-                "if ($src -eq $null) { $src = Get-Item $tmp }\r\n" +
+                // A single folder in the archive holds the build; else the build is at its root.
+                "$src = @(Get-ChildItem $tmp)\r\n" +
+                "if ($src.Count -eq 1 -and $src[0].PSIsContainer) { $src = $src[0] } else { $src = Get-Item $tmp }\r\n" +
                 // Copy over what's there: NEVER wipe the folder first. A wiped
                 // folder would leave nothing at all to open.
                 "for ($i = 0; $i -lt 10; $i++) { try {\r\n" +

@@ -205,7 +205,8 @@ namespace Torvono.Mounts
             else
                 Torvono.Game.Achievements.Unlock($"horse:{id}", horse.Free ? "A Horse of Your Own" : $"Rider of the {horse.Name}",
                     horse.Free ? "حصانك الأول" : $"فارس {horse.Arabic}", horse.Free ? 10 : 15);
-            Torvono.Game.PrototypeHUD.Show($"{horse.Name} is yours! Press X to ride.", 3f);
+            // Choose may refuse it for the crates carried; its warning then stays on screen.
+            if (Active == id) Torvono.Game.PrototypeHUD.Show($"{horse.Name} is yours! Press X to ride.", 3f);
             return true;
         }
 

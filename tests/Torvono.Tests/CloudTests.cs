@@ -50,6 +50,13 @@ namespace Torvono.Tests
             Assert.Contains("New update 9.1.0", Screen);
             // Not Windows here, so the "mac" entry is the one fetched.
             Assert.Equal("the new build", File.ReadAllText(Path.Combine(Application.temporaryCachePath, "TorvonoUpdate.zip")));
+
+            // A file named by a full plain-HTTP address on another server is not fetched.
+            files["/version.json"] = "{\"version\":\"9.2.0\",\"mac\":\"http://updates.example/Torvono-9.2.0.zip\"}";
+            updater.StartCoroutine(updater.Check());
+            Until(() => updater.Current == Updater.State.Failed);
+            Assert.Equal("9.2.0", updater.Latest.version);
+            Assert.Null(updater.DownloadUrl());
         }
 
         /// <summary>Signs up, confirms with the code the stand-in printed, earns 77 rupees and quits,

@@ -185,12 +185,16 @@ namespace Torvono.Tests
             EnemyAI near = CampEnemies()[0];
             Vector3 away = near.transform.position - camp;
             away.y = 0f;
-            Vector3 spot = near.transform.position + away.normalized * 8f;
-            var combat = Stand(spot.x, spot.z, -away);
+            away = away.normalized;
+            Vector3 spot = near.transform.position + away * 8f;
+            var combat = Stand(spot.x + away.x * 32f, spot.z + away.z * 32f, -away);
             var health = combat.GetComponent<Health>();
             Assert.Equal(140f, health.maxHealth);
             EnemyAI far = CampEnemies().OrderBy(e => PlayerTargets.Flat(e.transform.position, spot)).Last();
+            // Arrived at the spot, the player hauls on the first frame, before the camp has seen anyone.
+            Player.Warp(combat.transform.position - away * 32f);
             Press(Key.Digit3);
+            Assert.True(near.IsAlerted, "hauled in but not provoked");
             Assert.InRange(PlayerTargets.Flat(near.transform.position, combat.transform.position), 1f, 2f);
             Assert.True(PlayerTargets.Flat(far.transform.position, combat.transform.position) > 9f);
 

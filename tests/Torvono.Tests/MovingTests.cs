@@ -43,6 +43,14 @@ namespace Torvono.Tests
             Assert.InRange(top - ground, 1.5f, 2f);
             Assert.True(player.IsGrounded);
             Assert.InRange(player.transform.position.y - ground, -0.1f, 0.1f);
+
+            // While a text box has the keyboard, W, E and 1 are letters typed: no walk, turn or attack.
+            EngineLoop.Press(Key.W);
+            EngineLoop.Press(Key.E);
+            EngineLoop.Press(Key.Digit1);
+            Frames(1);
+            TorvonoInput.TypingText = true;
+            Assert.Equal((Vector2.zero, 0f, false), (TorvonoInput.Move, TorvonoInput.Turn, TorvonoInput.AttackHeld));
         }
 
         /// <summary>Walking into the tower's first checkpoint saves it; after dropping off a step, F1 puts the

@@ -146,6 +146,8 @@ namespace Torvono.Tests
         public void ShapeKeepsLatinAndNumbersLeftToRight()
         {
             Assert.Equal("abc \uFE8F", ArabicText.Shape("ب abc"));
+            // An English phrase keeps its words in order.
+            Assert.Equal("ab cd \uFE8F", ArabicText.Shape("ب ab cd"));
             Assert.Equal("12:30 \uFE8F", ArabicText.Shape("ب 12:30"));
             // A comma between digits stays; elsewhere it is the Arabic comma. ? becomes ؟, quotes go.
             Assert.Equal("3,5 \uFE8F", ArabicText.Shape("ب 3,5"));
@@ -181,6 +183,8 @@ namespace Torvono.Tests
             Assert.Equal(0, TorvonoVersion.Compare("3.1 0", "3"));
             Assert.Equal(0, TorvonoVersion.Compare(null, "0.0"));
             Assert.Equal(-1, TorvonoVersion.Compare(null, "0.1"));
+            // Every place the manifest is read from is reached over HTTPS.
+            Assert.All(TorvonoVersion.UpdateManifestUrls, url => Assert.StartsWith("https://", url));
         }
     }
 
