@@ -80,12 +80,12 @@ namespace Torvono.Account
 
             // The key is derived by chaining HMACs: date, region, service and then the terminator.
             // The final HMAC, over the string to sign, gives the signature itself.
-            byte[] key = Hmac(Hmac(Hmac(Hmac(Hmac(
+            byte[] signature = Hmac(Hmac(Hmac(Hmac(Hmac(
                 Encoding.UTF8.GetBytes("AWS4" + secretKey), datestamp), region),
                 service), "aws4_request"), toSign);
 
             return "AWS4-HMAC-SHA256 Credential=" + accessKey + "/" + scope
-                 + ", SignedHeaders=" + signedHeaders + ", Signature=" + Hex(key);
+                 + ", SignedHeaders=" + signedHeaders + ", Signature=" + Hex(signature);
         }
     }
 
