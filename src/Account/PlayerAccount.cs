@@ -368,7 +368,7 @@ public class PlayerAccount : MonoBehaviour {
             { "x-amz-security-token", _creds.SessionToken },
         };
         var auth = AwsSigV4.Authorization(method, path, "", headers, hash,
-            _creds.AccessKeyId, _creds.SecretKey, "me-central-1", "s3", now);
+            _creds.AccessKeyId, _creds.SecretKey, CloudConfig.SaveRegion, "s3", now);
         var r = new UnityWebRequest((CloudConfig.CloudUrl ?? "https://" + host) + path, method) {
             downloadHandler = new DownloadHandlerBuffer(),
             timeout = 30,
