@@ -445,9 +445,9 @@ public class PlayerAccount : MonoBehaviour {
         // Lifts the upload wait so the final save goes up at once.
         _nextUpload = 0f;
         // Waits for the upload for at most 6 seconds, then quits anyway.
-        float give = Time.realtimeSinceStartup + 6f;
+        float giveUpAt = Time.realtimeSinceStartup + 6f;
         while ((_pendingUpload != null || _uploading)
-               && Time.realtimeSinceStartup < give) {
+               && Time.realtimeSinceStartup < giveUpAt) {
             if (!_uploading && _pendingUpload != null) StartCoroutine(Upload());
             yield return null;
         }
