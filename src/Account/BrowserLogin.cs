@@ -105,8 +105,8 @@ namespace Torvono.Account
                 string first = Encoding.ASCII.GetString(buf, 0, Math.Max(0, n)).Split('\n')[0].Trim();
                 if (!first.StartsWith("GET /callback"))
                 {
-                    byte[] nf = Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
-                    stream.Write(nf, 0, nf.Length);
+                    byte[] notFound = Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    stream.Write(notFound, 0, notFound.Length);
                     return null;
                 }
                 var (code, gotState, _) = ParseCallback(first);
@@ -160,17 +160,17 @@ namespace Torvono.Account
             string redirect = "http://localhost:" + port + "/callback";
             string verifier = RandomUrlSafe(48), state = RandomUrlSafe(24);
             string requestLine = null;
-            var watcher = new System.Threading.ManualResetEventSlim(false);
+            var stop = new System.Threading.ManualResetEventSlim(false);
             var thread = new Thread(() =>
             {
-                while (!watcher.IsSet)
+                while (!stop.IsSet)
                 {
                     bool any = false;
                     foreach (var l in listeners)
                     {
                         try { if (!l.Pending()) continue; any = true;
                               string got = Answer(l, state);
-                              if (got != null) { requestLine = got; watcher.Set(); return; } }
+                              if (got != null) { requestLine = got; stop.Set(); return; } }
                         catch { }
                     }
                     if (!any) Thread.Sleep(20);
@@ -181,7 +181,7 @@ namespace Torvono.Account
             OpenBrowser(AuthorizeUrl(provider, redirect, state, Challenge(verifier)));
             float until = Time.realtimeSinceStartup + TimeoutSeconds;
             while (requestLine == null && Time.realtimeSinceStartup < until && !cancelled()) yield return null;
-            watcher.Set();
+            stop.Set();
             thread.Join(500);
             foreach (var l in listeners) l.Stop();
             if (requestLine == null) { done(null, cancelled() ? "" : "The login took too long. Try again."); yield break; }
