@@ -11,7 +11,7 @@ using UnityEngine.Networking;
 
 namespace Torvono.Account
 {
-    // CLD-41 -- Google and Facebook sign-in.
+    // Google and Facebook sign-in.
     //
     // Cognito's hosted web UI handles both. We don't run a website, so we run a tiny one
     // inside the game: open the real sign-in page in the browser, wait for it to come back

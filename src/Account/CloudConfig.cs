@@ -2,14 +2,14 @@ using System;
 
 namespace Torvono.Account
 {
-    // CLD-40 -- where the cloud account answers.
+    // Where the cloud account answers.
     //
     // Both ids are public by design: they're sent by the game to every player, and
     // anything that could do harm (register devices, write saves) needs a signed-in
     // account, which only ever asks for an email address and a password.
     public static class CloudConfig
     {
-        public const string Region = "eu-central-1";        // Cognito lives here (CLD-40)
+        public const string Region = "eu-central-1";        // Cognito lives here
         public const string SaveRegion = "me-central-1";    // saves live here
         public const string UserPoolId = "eu-central-1_XXXXXXXXX";
         public const string ClientId = "YOUR_COGNITO_APP_CLIENT_ID";
@@ -17,9 +17,9 @@ namespace Torvono.Account
         public const string SaveBucket = "YOUR_SAVE_BUCKET";
         public const string Domain = "auth.game.example";
         public const bool GoogleEnabled = true;
-        public const bool FacebookEnabled = false;           // needs your Facebook app id+secret first (CLD-41)
+        public const bool FacebookEnabled = false;           // needs your Facebook app id+secret first
 
-        // Empty until CLD-40 has been deployed. The game carries on exactly as before
+        // Empty until the cloud account has been deployed. The game carries on exactly as before
         // when these are empty -- it must never be the reason TORVONO won't start.
         public static bool Ready => UserPoolId.Length > 0 && ClientId.Length > 0
                                     && IdentityPoolId.Length > 0 && SaveBucket.Length > 0;

@@ -5,7 +5,7 @@ using UnityEngine.Networking;
 
 namespace Torvono.Account
 {
-    // CLD-40 -- talks to Cognito directly over HTTPS.
+    // Talks to Cognito directly over HTTPS.
     //
     // Cognito's JSON API is plain POST endpoints and no request signing, so there's no
     // AWS SDK to fight inside a WebGL build. The request bodies are assembled by hand,
