@@ -152,10 +152,9 @@ namespace Torvono.Farm
                 _nextProduce = Time.time + cycleSeconds;
             }
 
-            HousingMenu.Kind startKind = HousingMenu.Open;
             // JustOpened skips the frame the menu opened on, so the key press that opened it is
             // not also read as a choice.
-            if (startKind != HousingMenu.Kind.Pen || HousingMenu.Pen != this || HousingMenu.JustOpened) return;
+            if (HousingMenu.Open != HousingMenu.Kind.Pen || HousingMenu.Pen != this || HousingMenu.JustOpened) return;
             if (TorvonoInput.MenuClosePressed) { HousingMenu.Close(); return; }
             GameObject user = HousingMenu.User;
             switch (TorvonoInput.NumberPressed)
