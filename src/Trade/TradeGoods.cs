@@ -9,7 +9,7 @@ using World = Torvono.Core.World;
 namespace Torvono.Trade
 {
     /// <summary>
-    /// TRADE QUARTERS (30.md): each town's own speciality. Buy crates at home and ride them to the
+    /// Each town's own speciality. Buy crates at home and ride them to the
     /// next town where that goods aren't made - the distance pays. Steps come from the MAP (how
     /// many 200m between the towns), not a hard-coded number, so it stays true if a town moves.
     /// </summary>
