@@ -75,13 +75,13 @@ public class Equipment : MonoBehaviour
 	{
 		// Only the difference from the old armour is applied to max health. For example, 10 → 25
 		// adds 15 max and heals 15, while 25 → 10 lowers max by 15 with no heal.
-		float num = bonusHealth - ArmorHealth;
+		float healthGain = bonusHealth - ArmorHealth;
 		ArmorName = name;
 		ArmorHealth = bonusHealth;
-		_health.SetMax(_health.maxHealth + num);
-		if (num > 0f)
+		_health.SetMax(_health.maxHealth + healthGain);
+		if (healthGain > 0f)
 		{
-			_health.Heal(num);
+			_health.Heal(healthGain);
 		}
 	}
 }
