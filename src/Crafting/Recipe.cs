@@ -28,22 +28,22 @@ public class Recipe
 	/// </summary>
 	public bool CanAfford(Inventory bag, PlayerStats stats, out string missing)
 	{
-		List<string> list = new List<string>();
+		List<string> shortfalls = new List<string>();
 		(Item, int)[] materials = Materials;
 		for (int i = 0; i < materials.Length; i++)
 		{
-			var (item, num) = materials[i];
-			if (bag.Count(item) < num)
+			var (item, amount) = materials[i];
+			if (bag.Count(item) < amount)
 			{
-				list.Add($"{num - bag.Count(item)} {Items.Name(item)}");
+				shortfalls.Add($"{amount - bag.Count(item)} {Items.Name(item)}");
 			}
 		}
 		if (stats.Rupees < Rupees)
 		{
-			list.Add($"{Rupees - stats.Rupees} rupees");
+			shortfalls.Add($"{Rupees - stats.Rupees} rupees");
 		}
-		missing = string.Join(", ", list);
-		return list.Count == 0;
+		missing = string.Join(", ", shortfalls);
+		return shortfalls.Count == 0;
 	}
 
 	public bool Craft(GameObject player)
