@@ -67,7 +67,7 @@ public class CraftingStation : Interactable
 	{
 		// The opening frame is skipped so the key press that opened the station does not also
 		// close it or craft.
-		if (!(Open != this) && Time.frameCount != _openedFrame)
+		if (Open == this && Time.frameCount != _openedFrame)
 		{
 			if (TorvonoInput.MenuClosePressed)
 			{
