@@ -121,8 +121,8 @@ namespace Torvono.Audio
             var wanted = ChooseTrack(_player.position);
             // No switch while loading, or while the wanted track has neither a custom nor a
             // synthesised clip. The current track keeps playing meanwhile.
-            bool havePlayer = !CustomMusic.Loading && (CustomMusic.For(wanted) != null || MusicSynth.IsReady(wanted));
-            if (Playing != wanted && havePlayer)
+            bool wantedPlayable = !CustomMusic.Loading && (CustomMusic.For(wanted) != null || MusicSynth.IsReady(wanted));
+            if (Playing != wanted && wantedPlayable)
                 Switch(wanted);
 
             float seconds = (Playing == Track.Boss ? bossFadeSeconds : fadeSeconds);
