@@ -319,8 +319,8 @@ namespace Torvono.Audio
                 float t = i / (float)SampleRate;
                 // The vibrato depth ramps from zero at 0.25 s up to full at 0.75 s, and the depth
                 // is ±0.6% of the pitch.
-                float hajig = 1f + .006f * Mathf.Clamp01((t - .25f) * 2) * Mathf.Sin(2 * Mathf.PI * 5.2f * t);
-                phase += 2 * Math.PI * freq * hajig / SampleRate;
+                float vibrato = 1f + .006f * Mathf.Clamp01((t - .25f) * 2) * Mathf.Sin(2 * Mathf.PI * 5.2f * t);
+                phase += 2 * Math.PI * freq * vibrato / SampleRate;
                 float tone = (float)(Math.Sin(phase) + .28 * Math.Sin(2 * phase) + .08 * Math.Sin(3 * phase));
                 breath += .15f * ((float)(rng.NextDouble() * 2 - 1) - breath);
                 float gain = Mathf.Min(1f, t / .12f) * (i < held ? 1f : Mathf.Exp(-(i - held) / 2240f));
