@@ -250,7 +250,7 @@ namespace Torvono.Audio
             var im = new double[8];
             var wre = new double[8];
             var wim = new double[8];
-            var amp_ = new double[8];
+            var partialAmp = new double[8];
             var decay = new double[8];
             for (int p = 0; p < 7; p++)
             {
@@ -260,14 +260,14 @@ namespace Torvono.Audio
                 // loops below skip any partial whose amplitude is zero.
                 if (step >= Math.PI)
                 {
-                    amp_[p] = 0;
+                    partialAmp[p] = 0;
                     continue;
                 }
                 wre[p] = Math.Cos(step);
                 wim[p] = Math.Sin(step);
                 re[p] = 1;
-                amp_[p] = harmonic == 1 ? 1.0 : harmonic == 2 ? .9 : harmonic == 3 ? .6 : 1.0 / Math.Pow(harmonic, 1.2);
-                amp_[p] *= harmonic > 2 ? bright : 1.0;
+                partialAmp[p] = harmonic == 1 ? 1.0 : harmonic == 2 ? .9 : harmonic == 3 ? .6 : 1.0 / Math.Pow(harmonic, 1.2);
+                partialAmp[p] *= harmonic > 2 ? bright : 1.0;
                 decay[p] = Math.Exp(-(2.5 + 1.6 * harmonic) / SampleRate);
             }
 
@@ -283,15 +283,15 @@ namespace Torvono.Audio
                 double sample = 0;
                 for (int p = 0; p < 7; p++)
                 {
-                    if (amp_[p] == 0) continue;
+                    if (partialAmp[p] == 0) continue;
                     // Multiplies by the unit phasor (wre, wim) to advance each partial by one
                     // step. Both new parts are computed from the old re, which is why nr is held
                     // until im has been updated.
                     double nr = re[p] * wre[p] - im[p] * wim[p];
                     im[p] = re[p] * wim[p] + im[p] * wre[p];
                     re[p] = nr;
-                    amp_[p] *= decay[p];
-                    sample += im[p] * amp_[p];
+                    partialAmp[p] *= decay[p];
+                    sample += im[p] * partialAmp[p];
                 }
                 // The click: a breath of noise in the first few milliseconds.
                 float edge = Mathf.Min(1f, i / 96f);
