@@ -85,7 +85,7 @@ namespace Torvono.Audio
             float root = 293.66f;
 
             // The melody, ending on a long tonic.
-            var bars = new (int deg, float beats)[]
+            var melody = new (int deg, float beats)[]
             {
                 (0, 1), (1, .5f), (2, .5f), (3, 1), (2, .5f), (1, .5f), (2, 1.5f), (1, .5f),
                 (0, 2), (4, 1), (5, .5f), (4, .5f), (3, 1), (2, 1), (3, .5f), (2, .5f),
@@ -94,7 +94,7 @@ namespace Torvono.Audio
                 (1, .5f), (0, 4),
             };
             float time = 0f;
-            foreach ((int deg, float beats) in bars)
+            foreach ((int deg, float beats) in melody)
             {
                 float f = Maqam.Frequency(m, root, deg);
                 if (beats >= 1.5f)
