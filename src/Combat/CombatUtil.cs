@@ -37,10 +37,10 @@ namespace Torvono.Combat
                 to.y = 0f;
                 // Within 1.2 units the angle test is skipped, so a target that close is hit
                 // whatever its bearing.
-                bool point = to.sqrMagnitude < 1.2f * 1.2f;   // standing right on it
+                bool pointBlank = to.sqrMagnitude < 1.2f * 1.2f;   // standing right on it
 
                 // A halfAngle of 180 or more hits all round.
-                if (halfAngle < 180f && !point && Vector3.Angle(forward, to) > halfAngle)
+                if (halfAngle < 180f && !pointBlank && Vector3.Angle(forward, to) > halfAngle)
                     continue;
 
                 // A 15% chance to deal 1.5 times the damage, e.g. 20 becomes 30.
