@@ -430,10 +430,10 @@ namespace Torvono.Core
                 var towns = new List<(string name, Vector3 position)>(PlotTowns());
                 var keepOut = new (Vector2 at, float radius)[]
                 {
-                    (new Vector2(0, 0),               (95)),
-                    (new Vector2(-96, -72),      (55)),
-                    (new Vector2(-40, -86),     (38)),
-                    (new Vector2(42, -80),       (40)),
+                    (new Vector2(0, 0), 95),
+                    (new Vector2(-96, -72), 55),
+                    (new Vector2(-40, -86), 38),
+                    (new Vector2(42, -80), 40),
                     (new Vector2(QiblaStable.x, QiblaStable.z), 26),
                     (new Vector2(JaberBridgeX, 40), 30),
                 };
