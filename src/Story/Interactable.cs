@@ -5,7 +5,7 @@ namespace Torvono.Story
 {
     /// <summary>
     /// Something the player can walk up to and click: an NPC, a workhorse, a save stone, a gate...
-    /// One click (LMB) does it all (11.md): Torvono walks close, then the action happens - talking,
+    /// One click (LMB) does it all: Torvono walks close, then the action happens - talking,
     /// using a gate, saving, mounting. No menu buttons.
     /// </summary>
     public abstract class Interactable : MonoBehaviour

@@ -10,7 +10,7 @@ using Torvono.Puzzles;
 namespace Torvono.Story
 {
     /// <summary>
-    /// Chapter 1: the First Shard (16.md). Bu Saleh sends Torvono to the training dummies,
+    /// Chapter 1: the First Shard. Bu Saleh sends Torvono to the training dummies,
     /// then to drive the monsters out of the old quarter, then up the Shard Tower, and once the
     /// shard is back Hmarat Al-Gayla wakes and must be driven off.
     /// Progress is counted by events (punching a dummy, killing a monster, opening the
