@@ -259,14 +259,14 @@ namespace Torvono.Story
         /// <summary>Every reward oyster still shut (its quest step already done, chest never opened) - for the save to record.</summary>
         public List<(int reward, OysterRarity rarity)> UnopenedRewards()
         {
-            var list = new List<(int, OysterRarity)>();
+            var unopened = new List<(int, OysterRarity)>();
             if (rewardChests != null)
                 for (int i = 0; i < rewardChests.Length; i++)
                 {
                     var c = rewardChests[i];
-                    if (c != null && c.gameObject.activeSelf && !c.IsOpen) list.Add((i, c.rarity));
+                    if (c != null && c.gameObject.activeSelf && !c.IsOpen) unopened.Add((i, c.rarity));
                 }
-            return list;
+            return unopened;
         }
 
         /// <summary>Restore saved progress without firing reactions.</summary>
