@@ -493,11 +493,11 @@ public class HmaratBoss : MonoBehaviour
 	{
 		// Phase 2 specials come every 6–8 s; phase 1 specials come every 8–10 s.
 		_specialTimer = ((Phase == 2) ? UnityEngine.Random.Range(6f, 8f) : UnityEngine.Random.Range(8f, 10f));
-		float value = UnityEngine.Random.value;
+		float roll = UnityEngine.Random.value;
 		// The wave is phase 2 only, with a 35% chance. Otherwise a far player (over 6 m) always
-		// gets a charge; nearer, the charge has a 60% chance (value < 0.6) and the mirage takes
+		// gets a charge; nearer, the charge has a 60% chance (roll < 0.6) and the mirage takes
 		// the rest.
-		if (Phase == 2 && value < 0.35f)
+		if (Phase == 2 && roll < 0.35f)
 		{
 			Current = State.Wave;
 			_timer = waveSeconds;
@@ -505,7 +505,7 @@ public class HmaratBoss : MonoBehaviour
 			ring.gameObject.SetActive(true);
 			return;
 		}
-		if (toPlayer > 6f || value < 0.6f)
+		if (toPlayer > 6f || roll < 0.6f)
 		{
 			_chargeDir = _player.position - base.transform.position;
 			_chargeDir.y = 0f;
@@ -521,15 +521,15 @@ public class HmaratBoss : MonoBehaviour
 		_mirageSpots[0] = _player.position;
 		for (int i = 1; i < _mirageSpots.Length; i++)
 		{
-			Vector2 vector = UnityEngine.Random.insideUnitCircle * 7f;
-			Vector3 vector2 = _player.position + new Vector3(vector.x, 0f, vector.y);
-			Vector3 vector3 = vector2 - Centre;
-			vector3.y = 0f;
-			if (vector3.magnitude > arenaRadius - 2f)
+			Vector2 offset = UnityEngine.Random.insideUnitCircle * 7f;
+			Vector3 spot = _player.position + new Vector3(offset.x, 0f, offset.y);
+			Vector3 fromCentre = spot - Centre;
+			fromCentre.y = 0f;
+			if (fromCentre.magnitude > arenaRadius - 2f)
 			{
-				vector2 = Centre + vector3.normalized * (arenaRadius - 2f);
+				spot = Centre + fromCentre.normalized * (arenaRadius - 2f);
 			}
-			_mirageSpots[i] = vector2;
+			_mirageSpots[i] = spot;
 		}
 		Current = State.Mirage;
 		_timer = MirageWindup;
@@ -560,8 +560,8 @@ public class HmaratBoss : MonoBehaviour
 		{
 			PlayerStats.Instance.AddXp(xpReward);
 		}
-		string text = ((HitsTaken == 0) ? "Flawless!" : $"Hits taken: {HitsTaken}");
-		PrototypeHUD.Show("Hmarat Al-Gayla flees into the heat haze!\n" + text + "   " + OysterChest.Name(LastReward) + " appeared", 6f);
+		string hitsLine = ((HitsTaken == 0) ? "Flawless!" : $"Hits taken: {HitsTaken}");
+		PrototypeHUD.Show("Hmarat Al-Gayla flees into the heat haze!\n" + hitsLine + "   " + OysterChest.Name(LastReward) + " appeared", 6f);
 		HmaratBoss.Defeated?.Invoke(this);
 	}
 
