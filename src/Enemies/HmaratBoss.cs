@@ -651,8 +651,8 @@ public class HmaratBoss : MonoBehaviour
 		int positionCount = ring.positionCount;
 		for (int i = 0; i < positionCount; i++)
 		{
-			float f = (float)i * MathF.PI * 2f / (float)positionCount;
-			ring.SetPosition(i, new Vector3(centre.x + Mathf.Cos(f) * radius, Centre.y + 0.3f, centre.z + Mathf.Sin(f) * radius));
+			float angle = i * MathF.PI * 2f / positionCount;
+			ring.SetPosition(i, new Vector3(centre.x + Mathf.Cos(angle) * radius, Centre.y + 0.3f, centre.z + Mathf.Sin(angle) * radius));
 		}
 	}
 
