@@ -660,8 +660,7 @@ public class HmaratBoss : MonoBehaviour
 	{
 		if (circles != null)
 		{
-			Transform[] array = circles;
-			foreach (Transform circle in array)
+			foreach (Transform circle in circles)
 			{
 				if (circle != null)
 				{
@@ -681,16 +680,14 @@ public class HmaratBoss : MonoBehaviour
 
 	private void SetVisible(bool visible)
 	{
-		Renderer[] renderers = _renderers;
-		foreach (Renderer rend in renderers)
+		foreach (Renderer rend in _renderers)
 		{
 			if (rend != null)
 			{
 				rend.enabled = visible;
 			}
 		}
-		Collider[] componentsInChildren = GetComponentsInChildren<Collider>(true);
-		foreach (Collider col in componentsInChildren)
+		foreach (Collider col in GetComponentsInChildren<Collider>(true))
 		{
 			// The CharacterController is skipped here and set separately below, so movement stays
 			// off while hidden.
