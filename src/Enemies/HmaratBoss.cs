@@ -472,7 +472,7 @@ public class HmaratBoss : MonoBehaviour
 	{
 		get
 		{
-			if (!(arenaCenter != null))
+			if (arenaCenter == null)
 			{
 				return _home;
 			}
@@ -617,7 +617,7 @@ public class HmaratBoss : MonoBehaviour
 
 	private void AnimateModel()
 	{
-		if (!(model == null))
+		if (model != null)
 		{
 			// The pitch curve assumes a timer near 1 s; a windup longer than 1 s holds 0 until the
 			// timer drops below 1.

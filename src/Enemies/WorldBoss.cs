@@ -132,7 +132,7 @@ public class WorldBoss : MonoBehaviour
 	{
 		// The Killed event fires for every enemy, so this handler acts only when its own AI is the
 		// one killed.
-		if (!(who != Ai))
+		if (who == Ai)
 		{
 			PlayerStats instance = PlayerStats.Instance;
 			if (instance != null && tokenReward > 0)
