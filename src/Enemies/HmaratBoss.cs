@@ -173,7 +173,7 @@ public class HmaratBoss : MonoBehaviour
 
 	private void Start()
 	{
-		_home = base.transform.position;
+		_home = transform.position;
 		ThirdPersonController thirdPersonController = UnityEngine.Object.FindFirstObjectByType<ThirdPersonController>();
 		if (thirdPersonController != null)
 		{
@@ -184,7 +184,7 @@ public class HmaratBoss : MonoBehaviour
 			// picks the chest rarity in OnDied.
 			_playerHealth.Damaged += delegate(float _, GameObject source)
 			{
-				if (source == base.gameObject)
+				if (source == gameObject)
 				{
 					HitsTaken++;
 				}
@@ -201,7 +201,7 @@ public class HmaratBoss : MonoBehaviour
 
 	public void Summon()
 	{
-		base.transform.position = _home;
+		transform.position = _home;
 		Health.ResetFull();
 		HitsTaken = 0;
 		_announcedPhase2 = false;
@@ -223,7 +223,7 @@ public class HmaratBoss : MonoBehaviour
 			heatLight.intensity = 4f + Mathf.PerlinNoise(Time.time * 3f, 0f) * 3f;
 		}
 		bool playerAlive = _player != null && !_playerHealth.IsDead;
-		float toPlayer = (playerAlive ? Flat(base.transform.position, _player.position) : float.MaxValue);
+		float toPlayer = (playerAlive ? Flat(transform.position, _player.position) : float.MaxValue);
 		// The 2 m margin lets the boss wake and keep fighting while the player stands just past
 		// the arena edge.
 		bool playerInArena = playerAlive && Flat(_player.position, Centre) < arenaRadius + 2f;
@@ -268,7 +268,7 @@ public class HmaratBoss : MonoBehaviour
 			// A leash reset heals the boss and clears HitsTaken, so a player who leaves cannot
 			// keep a low hit count for a later kill.
 			HideTelegraphs();
-			base.transform.position = _home;
+			transform.position = _home;
 			Health.ResetFull();
 			HitsTaken = 0;
 			_announcedPhase2 = false;
@@ -326,7 +326,7 @@ public class HmaratBoss : MonoBehaviour
 			{
 				if (playerAlive && Flat(_player.position, StompCentre) <= stompRadius + 0.3f)
 				{
-					_playerHealth.TakeDamage(stompDamage, base.gameObject);
+					_playerHealth.TakeDamage(stompDamage, gameObject);
 				}
 				circles[0].gameObject.SetActive(false);
 				Recover(0.9f);
@@ -352,15 +352,15 @@ public class HmaratBoss : MonoBehaviour
 			CollisionFlags flags = _cc.Move(_chargeDir * step + Vector3.up * _verticalVelocity * deltaTime);
 			_chargeTravelled += step;
 			// _chargeHit limits a charge to one hit; 2.6 m is the flat contact distance.
-			if (!_chargeHit && playerAlive && Flat(base.transform.position, _player.position) < 2.6f)
+			if (!_chargeHit && playerAlive && Flat(transform.position, _player.position) < 2.6f)
 			{
 				_chargeHit = true;
-				_playerHealth.TakeDamage(chargeDamage, base.gameObject);
+				_playerHealth.TakeDamage(chargeDamage, gameObject);
 			}
 			bool hitWall = (flags & CollisionFlags.Sides) != 0;
 			// The charge ends at whichever comes first: its full length, a side collision, or
 			// leaving the arena radius.
-			if (_chargeTravelled >= chargeLength || hitWall || Flat(base.transform.position, Centre) > arenaRadius)
+			if (_chargeTravelled >= chargeLength || hitWall || Flat(transform.position, Centre) > arenaRadius)
 			{
 				Recover(1.2f);
 			}
@@ -387,7 +387,7 @@ public class HmaratBoss : MonoBehaviour
 				}
 				if (caught)
 				{
-					_playerHealth.TakeDamage(mirageDamage, base.gameObject);
+					_playerHealth.TakeDamage(mirageDamage, gameObject);
 				}
 				Recover(0.8f);
 			}
@@ -399,18 +399,18 @@ public class HmaratBoss : MonoBehaviour
 			// The ring grows from 1 m to 4 m past the arena edge across waveSeconds. For a 16 m
 			// arena it reaches 20 m.
 			float waveRadius = Mathf.Lerp(1f, arenaRadius + 4f, 1f - _timer / waveSeconds);
-			DrawRing(base.transform.position, waveRadius);
+			DrawRing(transform.position, waveRadius);
 			if (!_waveHit && playerAlive)
 			{
-				float playerDistance = Flat(_player.position, base.transform.position);
+				float playerDistance = Flat(_player.position, transform.position);
 				// The jump test is 0.1 m below the boss pivot height, and the player must be
 				// airborne. The wave hits the player within 0.8 m of the ring edge, at most once
 				// per wave.
-				bool jumpedOver = !_playerController.IsGrounded && _player.position.y > base.transform.position.y - 1.7f + 1.6f;
+				bool jumpedOver = !_playerController.IsGrounded && _player.position.y > transform.position.y - 1.7f + 1.6f;
 				if (Mathf.Abs(playerDistance - waveRadius) < 0.8f && !jumpedOver)
 				{
 					_waveHit = true;
-					_playerHealth.TakeDamage(waveDamage, base.gameObject);
+					_playerHealth.TakeDamage(waveDamage, gameObject);
 				}
 			}
 			if (_timer <= 0f)
@@ -480,7 +480,7 @@ public class HmaratBoss : MonoBehaviour
 		}
 	}
 
-	private Vector3 StompCentre => base.transform.position + base.transform.forward * 2.2f;
+	private Vector3 StompCentre => transform.position + transform.forward * 2.2f;
 
 	private void StartStomp()
 	{
@@ -507,7 +507,7 @@ public class HmaratBoss : MonoBehaviour
 		}
 		if (toPlayer > 6f || roll < 0.6f)
 		{
-			_chargeDir = _player.position - base.transform.position;
+			_chargeDir = _player.position - transform.position;
 			_chargeDir.y = 0f;
 			_chargeDir.Normalize();
 			Face(_player.position, true);
@@ -590,7 +590,7 @@ public class HmaratBoss : MonoBehaviour
 
 	private void MoveTowards(Vector3 point, float speed)
 	{
-		Vector3 direction = point - base.transform.position;
+		Vector3 direction = point - transform.position;
 		direction.y = 0f;
 		Face(point, false);
 		Move(direction.normalized, speed);
@@ -606,12 +606,12 @@ public class HmaratBoss : MonoBehaviour
 
 	private void Face(Vector3 point, bool instant)
 	{
-		Vector3 direction = point - base.transform.position;
+		Vector3 direction = point - transform.position;
 		direction.y = 0f;
 		if (!(direction.sqrMagnitude < 0.001f))
 		{
 			Quaternion target = Quaternion.LookRotation(direction);
-			base.transform.rotation = (instant ? target : Quaternion.RotateTowards(base.transform.rotation, target, 300f * Time.deltaTime));
+			transform.rotation = (instant ? target : Quaternion.RotateTowards(transform.rotation, target, 300f * Time.deltaTime));
 		}
 	}
 
@@ -641,7 +641,7 @@ public class HmaratBoss : MonoBehaviour
 	{
 		// The lane reaches its full length at two-thirds of the windup.
 		float length = Mathf.Lerp(2f, chargeLength, Mathf.Clamp01(progress * 1.5f));
-		lane.position = base.transform.position + _chargeDir * (length / 2f) + Vector3.up * (Centre.y + 0.06f - base.transform.position.y);
+		lane.position = transform.position + _chargeDir * (length / 2f) + Vector3.up * (Centre.y + 0.06f - transform.position.y);
 		lane.rotation = Quaternion.LookRotation(_chargeDir);
 		lane.localScale = new Vector3(chargeWidth, 0.04f, length);
 	}

@@ -71,7 +71,7 @@ public class WorldBoss : MonoBehaviour
 		{
 			// The fighter count and scale refresh once per second, not every frame.
 			_nextCount = Time.time + 1f;
-			Fighters = CountFighters(base.transform.position);
+			Fighters = CountFighters(transform.position);
 			ApplyScale(World.BossScale(Fighters));
 		}
 	}
