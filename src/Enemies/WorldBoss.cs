@@ -134,10 +134,10 @@ public class WorldBoss : MonoBehaviour
 		// one killed.
 		if (who == Ai)
 		{
-			PlayerStats instance = PlayerStats.Instance;
-			if (instance != null && tokenReward > 0)
+			PlayerStats stats = PlayerStats.Instance;
+			if (stats != null && tokenReward > 0)
 			{
-				instance.AddTorvonoTokens(tokenReward);
+				stats.AddTorvonoTokens(tokenReward);
 			}
 			PrototypeHUD.Show($"{Ai.displayName} has fallen!\n+{tokenReward} Torvono tokens. It returns in 30 minutes.", 5f);
 		}
