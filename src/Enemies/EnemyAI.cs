@@ -285,7 +285,7 @@ namespace Torvono.Enemies
                 stats.AddXp(xpReward);
                 // The upper bound is exclusive for ints, hence the +1 to include maxRupees.
                 stats.AddRupees(UnityEngine.Random.Range(minRupees, maxRupees + 1));
-                if (GetComponent<WorldBoss>() == null && UnityEngine.Random.value < 0.03f) stats.AddTorvonoTokens(1);
+                if (GetComponent<WorldBoss>() == null && UnityEngine.Random.value < World.MonsterTokenChance) stats.AddTorvonoTokens(1);
             }
         }
 

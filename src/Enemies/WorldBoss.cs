@@ -15,7 +15,7 @@ public class WorldBoss : MonoBehaviour
 
 	public string town = "Sharq";
 
-	public int tokenReward = 3;
+	public int tokenReward = World.BossTokens;
 
 	[Tooltip("Rupees for each helper, as a multiple of an ordinary monster's here.")]
 	public int rupeeMultiplier = 20;
@@ -53,7 +53,7 @@ public class WorldBoss : MonoBehaviour
 		// to the unscaled values.
 		_baseHealth = Ai.Health.maxHealth;
 		_baseDamage = Ai.attackDamage;
-		Ai.respawnSeconds = 1800f;
+		Ai.respawnSeconds = World.BossRespawnSeconds;
 		// Rupee bounds are multiplied once; re-running Start would multiply them again.
 		Ai.minRupees *= rupeeMultiplier;
 		Ai.maxRupees *= rupeeMultiplier;
@@ -99,7 +99,7 @@ public class WorldBoss : MonoBehaviour
 		{
 			foreach (NetPlayer player in NetPlayer.All)
 			{
-				if (player != null && PlayerTargets.Flat(at, player.transform.position) <= 60f)
+				if (player != null && PlayerTargets.Flat(at, player.transform.position) <= World.BossFightRadius)
 				{
 					count++;
 				}
@@ -108,7 +108,7 @@ public class WorldBoss : MonoBehaviour
 		}
 		foreach (IPlayerTarget target in PlayerTargets.All)
 		{
-			if (target.Alive && PlayerTargets.Flat(at, target.Position) <= 60f)
+			if (target.Alive && PlayerTargets.Flat(at, target.Position) <= World.BossFightRadius)
 			{
 				count++;
 			}
@@ -120,7 +120,7 @@ public class WorldBoss : MonoBehaviour
 	{
 		foreach (WorldBoss boss in All)
 		{
-			if (boss != null && !boss.Ai.IsDead && PlayerTargets.Flat(at, boss.transform.position) <= 60f)
+			if (boss != null && !boss.Ai.IsDead && PlayerTargets.Flat(at, boss.transform.position) <= World.BossFightRadius)
 			{
 				return boss;
 			}
