@@ -50,7 +50,7 @@ namespace Torvono.Enemies
             // advances slowly for idle sway.
             _phase += dt * (moving ? Mathf.Lerp(6f, 14f, Mathf.InverseLerp(1f, 7f, _speed)) : 2f);
             float swing = Mathf.Sin(_phase);
-            float calm = _ai != null ? _ai.TelegraphProgress : 0f;  // 0 when calm
+            float charge = _ai != null ? _ai.TelegraphProgress : 0f;  // 0 when calm
 
             if (legs != null)
                 for (int i = 0; i < legs.Length; i++)
@@ -84,7 +84,7 @@ namespace Torvono.Enemies
                     if (wingR != null) wingR.localRotation = Quaternion.Euler(0f, 0f, -wingAngle);
                     // As the strike telegraph charges, a flier drops from hover height toward the
                     // ground, landing near 0.2 when it's ready to hit.
-                    bp.y = _rest + Mathf.Lerp(hoverHeight, 0.2f, calm) + Mathf.Sin(Time.time * 2f) * 0.15f;
+                    bp.y = _rest + Mathf.Lerp(hoverHeight, 0.2f, charge) + Mathf.Sin(Time.time * 2f) * 0.15f;
                     break;
                 case Motion.Float:
                     bp.y = _rest + 0.35f + Mathf.Sin(Time.time * 1.6f) * 0.2f;
