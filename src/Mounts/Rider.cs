@@ -89,9 +89,9 @@ namespace Torvono.Mounts
                 // Without PlayerStats the player counts as level 1, so the no-mount message points
                 // to level 10.
                 var lvl = _stats != null ? _stats.Level : 1;
-                Torvono.Game.PrototypeHUD.Show(lvl >= 10
+                Torvono.Game.PrototypeHUD.Show(lvl >= Horses.FreeLevel
                         ? "You have no mount yet. Collect your free filly at any stable."
-                        : $"Horses come at level {10}: then collect a free filly at any stable.",
+                        : $"Horses come at level {Horses.FreeLevel}: then collect a free filly at any stable.",
                     3f);
                 return false;
             }
