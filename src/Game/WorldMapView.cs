@@ -230,23 +230,23 @@ namespace Torvono.Game
             Application.Quit();
         }
 
-        private static void ft(float wx, float wz, float radius, Color col, ref Canvas a)
+        private static void Stamp(float wx, float wz, float radius, Color color, ref Canvas canvas)
         {
             // World x and z span -2100 to 2100, 4200 units in all; at size 2048, world 0 maps to
             // pixel 1024 and one pixel is about 2.05 units.
-            int cx = Mathf.RoundToInt((wx + 2100f) / 4200f * a.size);
-            int cy = Mathf.RoundToInt((wz + 2100f) / 4200f * a.size);
+            int cx = Mathf.RoundToInt((wx + World.Half) / World.Size * canvas.size);
+            int cy = Mathf.RoundToInt((wz + World.Half) / World.Size * canvas.size);
             // At least one pixel, so small features such as 2-unit walls still show at low
             // resolution.
-            int r = Mathf.Max(1, Mathf.RoundToInt(radius / 4200f * a.size));
+            int r = Mathf.Max(1, Mathf.RoundToInt(radius / World.Size * canvas.size));
             for (int dy = -r; dy <= r; dy++)
                 for (int dx = -r; dx <= r; dx++)
                 {
                     int px = cx + dx, py = cy + dy;
                     // Parts of a stamp that fall off the canvas are dropped, so edge features are
                     // clipped rather than wrapped.
-                    if (px < 0 || py < 0 || px >= a.size || py >= a.size) continue;
-                    if (dx * dx + dy * dy <= r * r) a.pixels[py * a.size + px] = col;
+                    if (px < 0 || py < 0 || px >= canvas.size || py >= canvas.size) continue;
+                    if (dx * dx + dy * dy <= r * r) canvas.pixels[py * canvas.size + px] = color;
                 }
         }
 
@@ -268,8 +268,7 @@ namespace Torvono.Game
 
             // Mostly overhead, but angled - the relief casts real shade, the way a painted map does.
             Vector3 sun = new Vector3(-0.5f, 0.75f, 0.45f).normalized;
-            // Named land but used as the deep-water colour.
-            var land = new Color(0.07f, 0.28f, 0.40f);   // open water
+            var deep = new Color(0.07f, 0.28f, 0.40f);   // open water
             var shoal = new Color(0.20f, 0.62f, 0.66f);  // the shallows, by the reefs
             var sand = new Color(0.86f, 0.72f, 0.50f);   // the flats
             var hill = new Color(0.66f, 0.47f, 0.33f);   // the dry hills inland
@@ -281,8 +280,8 @@ namespace Torvono.Game
                     // Samples each pixel at its centre; v rises with row, so row 0 is the southern
                     // edge (z = -2100).
                     float u = (col + 0.5f) / size, v = (row + 0.5f) / size;
-                    float wx = -2100f + u * 4200f;
-                    float wz = -2100f + v * 4200f;
+                    float wx = -World.Half + u * World.Size;
+                    float wz = -World.Half + v * World.Size;
                     float h = td != null ? td.GetInterpolatedHeight(u, v) + baseY : 0f;
                     float shore = World.WaterDistance(wx, wz);
 
@@ -292,7 +291,7 @@ namespace Torvono.Game
                         // With terrain, depth from 0 to 12 below sea fades shallows to deep water;
                         // without it, distance from shore (0 to 110 units) stands in for depth.
                         float t = td != null ? Mathf.InverseLerp(0f, -12f, h) : Mathf.InverseLerp(0f, 110f, shore);
-                        c = Color.Lerp(shoal, land, t);
+                        c = Color.Lerp(shoal, deep, t);
                     }
                     else                                  // the land - flats grading up to dry hills
                     {
@@ -364,28 +363,27 @@ namespace Torvono.Game
                     // Skips any sample with a non-negative water distance, so roads break where
                     // they cross water or the shoreline.
                     if (World.WaterDistance(s.x, s.y) >= 0f) continue;   // the sea claims no road
-                    ft(s.x, s.y, 2.5f, road, ref canvas);
+                    Stamp(s.x, s.y, 2.5f, road, ref canvas);
                 }
             }
 
             // the stairway, up the cliff to the hilltop citadel
             Color stone = new Color(0.90f, 0.86f, 0.78f);
             // A fixed vertical run of 4-unit stamps at x = 70, from z = 52 to 869, every 2 units.
-            for (float y = 52f; y <= 869f; y += 2f) ft(70f, y, 4f, stone, ref canvas);
+            for (float y = 52f; y <= 869f; y += 2f) Stamp(70f, y, 4f, stone, ref canvas);
 
             // each village, with a ring of palms around it
             Color wall = new Color(0.55f, 0.45f, 0.35f);
             Color palm = new Color(0.50f, 0.36f, 0.24f);
             foreach (var wp in World.Waypoints)
             {
-                var w = wp;
-                if (!w.IsVillage) continue;
-                ft(w.Position.x, w.Position.z, 15f, wall, ref canvas);
+                if (!wp.IsVillage) continue;
+                Stamp(wp.Position.x, wp.Position.z, 15f, wall, ref canvas);
                 for (int k = 0; k < 10; k++)
                 {
                     // Ten palms evenly spaced, 36 degrees apart, on a 26-unit ring.
                     float ang = k * Mathf.PI * 2 / 10;
-                    ft(w.Position.x + Mathf.Cos(ang) * 26f, w.Position.z + Mathf.Sin(ang) * 26f,
+                    Stamp(wp.Position.x + Mathf.Cos(ang) * 26f, wp.Position.z + Mathf.Sin(ang) * 26f,
                        4f, palm, ref canvas);
                 }
             }
@@ -397,14 +395,14 @@ namespace Torvono.Game
             if (village != null)
                 foreach (Transform house in village.transform)
                     if (house.name.StartsWith("House"))
-                        ft(house.position.x, house.position.z,
+                        Stamp(house.position.x, house.position.z,
                            Mathf.Max(house.localScale.x, house.localScale.z) * 0.45f, palm, ref canvas);
 
             // a ring of walls around the centre
             Color hall = new Color(0.45f, 0.36f, 0.26f);
             // A stamp every 2 degrees, 180 in all, on a 56-unit circle around the world origin.
             for (int deg = 0; deg < 360; deg += 2)
-                ft(Mathf.Cos(deg * Mathf.Deg2Rad) * 56f, Mathf.Sin(deg * Mathf.Deg2Rad) * 56f,
+                Stamp(Mathf.Cos(deg * Mathf.Deg2Rad) * 56f, Mathf.Sin(deg * Mathf.Deg2Rad) * 56f,
                    2f, hall, ref canvas);
             // Converting here lets the sRGB texture format re-encode on upload; converting twice,
             // or skipping it where needed, shifts every colour.
@@ -468,8 +466,8 @@ namespace Torvono.Game
 
         /// <summary>World XZ to a point on the canvas map (centre = spawn).</summary>
         public static Vector2 ToMap(Vector3 world, Rect r)
-            => new Vector2(r.x + (world.x + 2100f) / 4200f * r.width,
-                           r.y + (1f - (world.z + 2100f) / 4200f) * r.height);
+            => new Vector2(r.x + (world.x + World.Half) / World.Size * r.width,
+                           r.y + (1f - (world.z + World.Half) / World.Size) * r.height);
 
         // --- discovery / travel ---
 
@@ -508,9 +506,9 @@ namespace Torvono.Game
             if (controller == null) return false;
 
             // the tokens are the currency - one per teleport
-            if (!player.TrySpendTokens(1))
+            if (!player.TrySpendTokens(World.TeleportTokens))
             {
-                PrototypeHUD.Show($"A teleport costs {1} Torvono token. Buy one at any trading post ({100} rupees),\nget one with every level, or find them on monsters, bosses and at sea.", 4f);
+                PrototypeHUD.Show($"A teleport costs {World.TeleportTokens} Torvono token. Buy one at any trading post ({World.TokenPrice} rupees),\nget one with every level, or find them on monsters, bosses and at sea.", 4f);
                 return false;
             }
 
@@ -526,7 +524,7 @@ namespace Torvono.Game
 
             // Closed only on success; a refused trip leaves the map open to pick again.
             Close();
-            PrototypeHUD.Show($"Travelled to {wp.Name}  (-{1} Torvono token, {player.TorvonoTokens} left)", 2.5f);
+            PrototypeHUD.Show($"Travelled to {wp.Name}  (-{World.TeleportTokens} Torvono token, {player.TorvonoTokens} left)", 2.5f);
             return true;
         }
 
