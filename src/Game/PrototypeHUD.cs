@@ -256,7 +256,7 @@ namespace Torvono.Game
             Fill(new Rect(16, 16, 250, 100), PanelColor);
             string career = _combat != null ? PlayerCombat.ClassName(_combat.CurrentClass) : "";
             string who = _look != null && !string.IsNullOrEmpty(_look.CharacterName) ? _look.CharacterName : "TORVONO";
-            GUI.Label(new Rect(28, 22, 230, 22), $"{who}  ·  3.2.0  ·  {career}", _label);
+            GUI.Label(new Rect(28, 22, 230, 22), $"{who}  ·  {TorvonoVersion.Current}  ·  {career}", _label);
             GUI.Label(new Rect(28, 44, 230, 22), $"Time  {FormatTime(elapsed)}     Falls  {(player != null ? player.Falls : 0)}", _label);
             if (_stats != null)
             {
@@ -287,7 +287,7 @@ namespace Torvono.Game
                 "L  Arabic / English   F5  save   H  hide\n" +
                 "Esc  mouse   M  map   X  horse   O  online   P  options\n" +
                 "Swim: Space up, Ctrl down (or look down)\n" +
-                "Torvono version 3.2.0";
+                "Torvono version " + TorvonoVersion.Current;
             Fill(new Rect(16, 146, 330, 250), PanelColor);
             GUI.Label(new Rect(28, 152, 310, 244), keys, _small);
         }
@@ -648,7 +648,7 @@ namespace Torvono.Game
         /// the world shown at _mapZoom around _mapCenter.</summary>
         private Vector2 MapPoint(Vector3 world, Rect r)
         {
-            float span = 2100f / _mapZoom;
+            float span = World.Half / _mapZoom;
             float fromX = (world.x - (_mapCenter.x - span)) / (2 * span);
             float fromZ = (world.z - (_mapCenter.y - span)) / (2 * span);
             return new Vector2(r.x + fromX * r.width, r.y + (1 - fromZ) * r.height);
@@ -658,7 +658,7 @@ namespace Torvono.Game
         /// drawn at the screen position `point`. Used to zoom around the cursor.</summary>
         private Vector2 MapToWorld(Vector2 point, Rect r)
         {
-            float span = 2100f / _mapZoom;
+            float span = World.Half / _mapZoom;
             float fromX = (point.x - r.x) / r.width;
             float fromZ = 1 - (point.y - r.y) / r.height;
             return new Vector2(_mapCenter.x - span + fromX * 2 * span, _mapCenter.y - span + fromZ * 2 * span);
@@ -674,9 +674,9 @@ namespace Torvono.Game
 
         private void ClampMapCenter()
         {
-            float span = 2100f / _mapZoom;
-            _mapCenter.x = Mathf.Clamp(_mapCenter.x, -2100f + span, 2100f - span);
-            _mapCenter.y = Mathf.Clamp(_mapCenter.y, -2100f + span, 2100f - span);
+            float span = World.Half / _mapZoom;
+            _mapCenter.x = Mathf.Clamp(_mapCenter.x, -World.Half + span, World.Half - span);
+            _mapCenter.y = Mathf.Clamp(_mapCenter.y, -World.Half + span, World.Half - span);
         }
 
         private void ZoomMap(float factor, Vector2 anchor, Rect r)
@@ -706,7 +706,7 @@ namespace Torvono.Game
             }
             else if (e.type == EventType.MouseDrag && e.button == 0 && r.Contains(e.mousePosition) && _mapZoom > 1.01f)
             {
-                float worldPerPoint = 4200f / _mapZoom / r.width;
+                float worldPerPoint = World.Size / _mapZoom / r.width;
                 _mapCenter += new Vector2(-e.delta.x, e.delta.y) * worldPerPoint;
                 ClampMapCenter();
                 e.Use();
@@ -733,12 +733,11 @@ namespace Torvono.Game
             {
                 if (_horseshoe != null) return _horseshoe;
                 const int size = 32;
-                var texture = new Texture2D(size, size, TextureFormat.RGBA32, false)
+                _horseshoe = new Texture2D(size, size, TextureFormat.RGBA32, false)
                 {
                     name = "Horseshoe",
                     filterMode = FilterMode.Bilinear
                 };
-                _horseshoe = texture;
                 var lead = new Color(0.86f, 0.6f, 0.36f);
                 var dark = new Color(0.36f, 0.2f, 0.1f);
                 for (int y = 0; y < size; y++)
@@ -769,12 +768,11 @@ namespace Torvono.Game
             {
                 if (_coin != null) return _coin;
                 const int size = 32;
-                var texture = new Texture2D(size, size, TextureFormat.RGBA32, false)
+                _coin = new Texture2D(size, size, TextureFormat.RGBA32, false)
                 {
                     name = "Rupee Coin",
                     filterMode = FilterMode.Bilinear
                 };
-                _coin = texture;
                 var gold = new Color(0.98f, 0.8f, 0.3f);
                 var rim = new Color(0.72f, 0.5f, 0.12f);
                 for (int y = 0; y < size; y++)
@@ -802,8 +800,8 @@ namespace Torvono.Game
             GameObject who = TradingPost.User;
             if (post == null || who == null) return;
             var bag = who.GetComponent<Inventory>();
-            var who2 = who.GetComponent<PlayerStats>();
-            if (bag == null || who2 == null) return;
+            var stats = who.GetComponent<PlayerStats>();
+            if (bag == null || stats == null) return;
 
             var listed = new List<Item>();
             foreach (Item item in System.Enum.GetValues(typeof(Item)))
@@ -812,7 +810,7 @@ namespace Torvono.Game
             // Trade goods have a screen of their own.
             if (TradingPost.Goods)
             {
-                DrawCaravanTrade(w, h, post, who, who2);
+                DrawCaravanTrade(w, h, post, who, stats);
                 return;
             }
 
@@ -830,7 +828,7 @@ namespace Torvono.Game
             if (arabicFont != null)
                 DrawArabic(new Rect(r.xMax - 300, r.y + 8, 250, 30), "التاجر", _arabicGold);
             GUI.Label(new Rect(r.x + 18, r.y + 40, 400, 22),
-                $"You have {PlayerStats.FormatMoney(who2.Rupees)}     Bag {bag.SlotsUsed}/{bag.Slots}", _label);
+                $"You have {PlayerStats.FormatMoney(stats.Rupees)}     Bag {bag.SlotsUsed}/{bag.Slots}", _label);
 
             var toggle = new GUIStyle(GUI.skin.button) { fontSize = 14, fontStyle = FontStyle.Bold };
             Rect sellTab = new Rect(r.x + 18, r.y + 70, 150, 32);
@@ -854,15 +852,15 @@ namespace Torvono.Game
                 GUI.Label(new Rect(tr.x + 32, tr.y + 5, 150, 22), "Torvono token", _label);
                 if (arabicFont != null)
                     DrawArabic(new Rect(tr.x + 172, tr.y + 1, 110, 28), "توكن الدانة", _arabicSmall);
-                GUI.Label(new Rect(tr.x + 290, tr.y + 5, 110, 22), $"have {who2.TorvonoTokens}", _small);
-                GUI.Label(new Rect(tr.x + 380, tr.y + 5, 120, 22), $"{100} each", _key);
+                GUI.Label(new Rect(tr.x + 290, tr.y + 5, 110, 22), $"have {stats.TorvonoTokens}", _small);
+                GUI.Label(new Rect(tr.x + 380, tr.y + 5, 120, 22), $"{World.TokenPrice} each", _key);
                 int[] tokenAmounts = new[] { 1, 5, 10 };
                 for (int c = 0; c < tokenAmounts.Length; c++)
                 {
                     if (GUI.Button(new Rect(tr.xMax - 186 + c * 62, tr.y + 2, 58, row - 8), "+" + tokenAmounts[c], small))
                     {
                         int bought = Market.BuyTokens(who, tokenAmounts[c]);
-                        if (bought > 0) Show($"Bought {bought} Torvono token{(bought > 1 ? "s" : "")} for {PlayerStats.FormatMoney(bought * 100)}. One pays for a teleport.", 2.5f);
+                        if (bought > 0) Show($"Bought {bought} Torvono token{(bought > 1 ? "s" : "")} for {PlayerStats.FormatMoney(bought * World.TokenPrice)}. One pays for a teleport.", 2.5f);
                     }
                 }
 
@@ -1009,8 +1007,8 @@ namespace Torvono.Game
             GameObject who = Stable.User;
             if (stable == null || who == null) return;
             var rider = who.GetComponent<Rider>();
-            var retainer = who.GetComponent<PlayerStats>();
-            if (rider == null || retainer == null) return;
+            var stats = who.GetComponent<PlayerStats>();
+            if (rider == null || stats == null) return;
 
             var herd = Horses.All;
             float width = Mathf.Min(820f, w - 40f);
@@ -1026,7 +1024,7 @@ namespace Torvono.Game
             if (arabicFont != null)
                 DrawArabic(new Rect(r.xMax - 300, r.y + 8, 250, 30), "الإسطبل", _arabicGold);
             GUI.Label(new Rect(r.x + 18, r.y + 40, width - 36, 22),
-                $"You have {PlayerStats.FormatMoney(retainer.Rupees)}     Level {retainer.Level}     On foot you run at 29 km/h", _label);
+                $"You have {PlayerStats.FormatMoney(stats.Rupees)}     Level {stats.Level}     On foot you run at 29 km/h", _label);
 
             var small = new GUIStyle(GUI.skin.button) { fontSize = 13, fontStyle = FontStyle.Bold };
             float rowY = r.y + 76;
@@ -1367,13 +1365,13 @@ namespace Torvono.Game
             if (!NetSession.IsOnline)
             {
                 if (GUI.Button(new Rect(r.x + 18, y, r.width - 36, 40), "Host a game  (friends join you)", button))
-                    net.Host(7777);
+                    net.Host(NetSession.DefaultPort);
                 y += 56;
                 GUI.Label(new Rect(r.x + 18, y + 4, 120, 22), "Join address", _label);
                 GUI.SetNextControlName("torvono-address");
                 _addressField = GUI.TextField(new Rect(r.x + 140, y, 240, 30), _addressField, 40, field);
                 if (GUI.Button(new Rect(r.x + 392, y, r.width - 410, 30), "Join", button))
-                    net.Join(_addressField, 7777);
+                    net.Join(_addressField, NetSession.DefaultPort);
                 y += 46;
                 GUI.Label(new Rect(r.x + 18, y, r.width - 36, 60),
                     "Same Wi-Fi: type the address the host sees in this window.\nOver the internet the host must open UDP port 7777 on the router (Steam invites come later).",
@@ -1480,10 +1478,10 @@ namespace Torvono.Game
             var picture = WorldMapView.Instance != null ? WorldMapView.Instance.Picture : null;
             // Which part of the world is on the map right now: the whole thing
             // at zoom 1, a smaller square around the centre when zoomed in.
-            float half = 2100f / _mapZoom;
+            float half = World.Half / _mapZoom;
             Rect visible = new Rect(
-                (_mapCenter.x - half + 2100f) / 4200f, (_mapCenter.y - half + 2100f) / 4200f,
-                2 * half / 4200f, 2 * half / 4200f);
+                (_mapCenter.x - half + World.Half) / World.Size, (_mapCenter.y - half + World.Half) / World.Size,
+                2 * half / World.Size, 2 * half / World.Size);
             if (picture != null)
                 GUI.DrawTextureWithTexCoords(outer, picture, visible, false);
             else
@@ -1547,7 +1545,7 @@ namespace Torvono.Game
             // ringed in gold.
             if (_mapZoom >= 5.25f)
             {
-                float span = outer.width / (4200f / _mapZoom);
+                float span = outer.width / (World.Size / _mapZoom);
                 float side = 18f * span;
                 var mine = new System.Collections.Generic.HashSet<string>();
                 foreach (var plot in HomePlot.All)
@@ -1675,9 +1673,9 @@ namespace Torvono.Game
             if (hovered != null && !travelHere.HasValue)
                 MapText(new Rect(Event.current.mousePosition.x - 120, Event.current.mousePosition.y - 30, 240, 20), hovered, new GUIStyle(_key) { alignment = TextAnchor.MiddleCenter }, Color.white);
 
-            int gems = _stats != null ? _stats.TorvonoTokens : 0;
-            string hint = travelHere == null ? $"Wheel: zoom   Drag: move   Gold: teleports (1 Torvono token each, you have {gems})   Grey: not reached yet   Found {WorldMapView.KnownCount}/{World.Waypoints.Length}   M / Esc  close"
-                : travelOk ? $"Click to travel to {travelHere.Value.Name}  (1 Torvono token, you have {gems})"
+            int tokens = _stats != null ? _stats.TorvonoTokens : 0;
+            string hint = travelHere == null ? $"Wheel: zoom   Drag: move   Gold: teleports (1 Torvono token each, you have {tokens})   Grey: not reached yet   Found {WorldMapView.KnownCount}/{World.Waypoints.Length}   M / Esc  close"
+                : travelOk ? $"Click to travel to {travelHere.Value.Name}  (1 Torvono token, you have {tokens})"
                 : travelHere.Value.Name + ": locked - reach it on foot first";
             GUI.Label(new Rect(outer.x, outer.yMax + 8, outer.width, 20), hint, _smallCentered);
             if (travelHere.HasValue && arabicFont != null && UseArabic)
@@ -1733,7 +1731,7 @@ namespace Torvono.Game
             if (Item("Save game   (F5)", "حفظ اللعبة"))
                 Show(SaveSystem.Instance != null && SaveSystem.Instance.Save() ? "Game saved." : "Couldn't save right now.", 1.5f);
             if (Item("Quit game", "خروج من اللعبة")) QuitGame();
-            GUI.Label(new Rect(r.x, r.yMax - 28, r.width - 18, 20), "Esc  back to the game   ·   v3.2.0", _smallRight);
+            GUI.Label(new Rect(r.x, r.yMax - 28, r.width - 18, 20), "Esc  back to the game   ·   v" + TorvonoVersion.Current, _smallRight);
         }
 
         /// <summary>Saves, leaves any online game and quits.</summary>
@@ -1801,7 +1799,7 @@ namespace Torvono.Game
             }
             GUI.Label(new Rect(r.x + 18, r.yMax - 28, r.width - 36, 20), "P / Esc  close  (saved on this computer)", _smallRight);
             Updater updater = Updater.Instance;
-            string status = "Version 3.2.0" +
+            string status = "Version " + TorvonoVersion.Current +
                 (updater != null && !string.IsNullOrEmpty(updater.Message) ? "   ·   " + updater.Message : "");
             GUI.Label(new Rect(r.x + 18, r.yMax - 28, r.width - 200, 20), status, _small);
         }
