@@ -149,7 +149,7 @@ namespace Torvono.Game
                 if (bag)
                     data.bag = Pairs(bag.Contents());
 
-                // Your gear survives the night too (Part 17).
+                // Your gear survives the night too.
                 var gear = player.GetComponent<Equipment>();
                 if (gear)
                 {
@@ -178,15 +178,15 @@ namespace Torvono.Game
             // Whether your name is written to you in Arabic or in Latin letters.
             data.arabicFirst = PrototypeHUD.ArabicFirst;
 
-            // Which lodges you've reached by the sign posts (Part 16) — you walked
+            // Which lodges you've reached by the sign posts — you walked
             // them, so they're still yours.
             if (Explorer.Instance) data.teleports = Explorer.Instance.Found;
 
-            // The milestones you've earned and the points they paid (P).
+            // The milestones you've earned and the points they paid.
             data.achievements = Achievements.All;
             data.achievementPoints = Achievements.Points;
 
-            // The character you made (M): the appearance, the name and whether
+            // The character you made: the appearance, the name and whether
             // it was made at all.
             var look = player ? player.GetComponentInChildren<CharacterLook>() : null;
             if (look)
@@ -196,7 +196,7 @@ namespace Torvono.Game
                 data.characterCreated = look.Created;
             }
 
-            // Your horses and what they're carrying (N).
+            // Your horses and what they're carrying.
             var rider = player ? player.GetComponent<Rider>() : null;
             if (rider)
             {
@@ -205,7 +205,7 @@ namespace Torvono.Game
                 data.cargo = rider.CargoList;
             }
 
-            // Your home (F) and what's in it. An untouched plot is simply
+            // Your home and what's in it. An untouched plot is simply
             // omitted — the next game starts there fresh.
             foreach (var plot in HomePlot.All)
             {
@@ -333,7 +333,7 @@ namespace Torvono.Game
                                               data.nextReward, chests);
             }
 
-            // What the names are written in (Part 14); an older save that never
+            // What the names are written in; an older save that never
             // recorded one comes back Arabic first.
             PrototypeHUD.ArabicFirst = data.arabicFirst;
 
@@ -341,16 +341,16 @@ namespace Torvono.Game
 
             Achievements.Restore(data.achievements, data.achievementPoints);
 
-            var look2 = player ? player.GetComponentInChildren<CharacterLook>() : null;
-            if (look2)
+            var look = player ? player.GetComponentInChildren<CharacterLook>() : null;
+            if (look)
             {
-                look2.Created = data.characterCreated;
-                look2.CharacterName = data.characterName ?? "";
-                look2.Apply(CharacterAppearance.Decode(data.appearance));
+                look.Created = data.characterCreated;
+                look.CharacterName = data.characterName ?? "";
+                look.Apply(CharacterAppearance.Decode(data.appearance));
             }
 
-            var rider2 = player ? player.GetComponent<Rider>() : null;
-            if (rider2) rider2.Restore(data.horses, data.activeHorse, data.cargo);
+            var rider = player ? player.GetComponent<Rider>() : null;
+            if (rider) rider.Restore(data.horses, data.activeHorse, data.cargo);
 
             foreach (var save in data.plots)
             {
@@ -469,7 +469,7 @@ namespace Torvono.Game
         public int playerClass;
         public List<ItemCount> bag = new List<ItemCount>();
 
-        // Your gear — the drum, the sticks and the iron (Part 17).
+        // Your gear — the drum, the sticks and the iron.
         public string dagger;
         public string drum;
         public string armor;
@@ -489,18 +489,18 @@ namespace Torvono.Game
         public List<PenSave> pens = new List<PenSave>();
         public List<NodeSave> nodes = new List<NodeSave>();
 
-        // The lodges you've found along the way (Part 16) and your
-        // milestones — words only, so the file stays flat (P).
+        // The lodges you've found along the way and your
+        // milestones — words only, so the file stays flat.
         public List<string> teleports = new List<string>();
         public List<string> achievements = new List<string>();
         public int achievementPoints;
 
-        // Your horses and what they're carrying (N).
+        // Your horses and what they're carrying.
         public List<string> horses = new List<string>();
         public string activeHorse;
         public List<string> cargo = new List<string>();
 
-        // The character you made (M).
+        // The character you made.
         public string appearance = "";
         public string characterName = "";
         public bool characterCreated;
