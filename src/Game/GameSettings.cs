@@ -135,19 +135,19 @@ namespace Torvono.Game
         }
         public static List<Vector2Int> ResolutionChoices()
         {
-            var list = new List<Vector2Int>();
+            var choices = new List<Vector2Int>();
             // Preset sizes are offered only up to the current screen, and never below 1280x720 as
             // the limit.
             int maxW = Mathf.Max(Screen.currentResolution.width, 1280), maxH = Mathf.Max(Screen.currentResolution.height, 720);
-            foreach (var r in Screen.resolutions) { var v = new Vector2Int(r.width, r.height); if (!list.Contains(v)) list.Add(v); }
+            foreach (var r in Screen.resolutions) { var v = new Vector2Int(r.width, r.height); if (!choices.Contains(v)) choices.Add(v); }
             foreach (var v in new[] { new Vector2Int(1280,720), new Vector2Int(1600,900), new Vector2Int(1920,1080), new Vector2Int(2560,1440), new Vector2Int(3840,2160) })
-                if (v.x <= maxW && v.y <= maxH && !list.Contains(v)) list.Add(v);
+                if (v.x <= maxW && v.y <= maxH && !choices.Contains(v)) choices.Add(v);
             // The current choice is always listed so the menu can show it even when the display
             // doesn't report it.
-            var current = new Vector2Int(Width, Height); if (Width > 0 && !list.Contains(current)) list.Add(current);
+            var current = new Vector2Int(Width, Height); if (Width > 0 && !choices.Contains(current)) choices.Add(current);
             // Sorted by width, then height.
-            list.Sort((a, b) => a.x == b.x ? a.y.CompareTo(b.y) : a.x.CompareTo(b.x));
-            return list;
+            choices.Sort((a, b) => a.x == b.x ? a.y.CompareTo(b.y) : a.x.CompareTo(b.x));
+            return choices;
         }
     }
 }
