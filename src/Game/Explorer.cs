@@ -38,7 +38,7 @@ namespace Torvono.Game
                 // Distance is measured on the ground plane only; height is ignored.
                 var d = new Vector2(pos.x - wp.Position.x, pos.z - wp.Position.z);
                 // Discovery radius is 18 world units.
-                if (d.magnitude <= 18f) Discover(wp);
+                if (d.magnitude <= Torvono.Core.World.DiscoverRadius) Discover(wp);
             }
         }
 
