@@ -29,7 +29,7 @@ namespace Torvono.Game
 
         public enum State { Idle, Checking, UpToDate, Available, Downloading, Installing, Failed }
 
-        const string RunningVersion = "3.2.0";
+        const string RunningVersion = TorvonoVersion.Current;
 
         // Latest release manifest; a -torvonoUpdateUrl argument replaces it.
         public string ManifestUrl { get; private set; } = "https://updates.example/torvono/version.json";
