@@ -36,17 +36,17 @@ namespace Torvono.Gathering
         public static int SlotsAt(int level)
         {
             // Levels below one count as one, so a missing or zero level never shrinks the bag.
-            int level_ = Mathf.Max(1, level);
+            int countedLevel = Mathf.Max(1, level);
             // Integer division steps the count: level 1–4 gives 30 slots, 5–9 gives 40, 12 gives
             // 50.
-            return BaseSlots + SlotsPerStep * (level_ / LevelsPerSlotStep);
+            return BaseSlots + SlotsPerStep * (countedLevel / LevelsPerSlotStep);
         }
 
         public static int StackAt(int level)
         {
-            int level_ = Mathf.Max(1, level);
+            int countedLevel = Mathf.Max(1, level);
             // Level 1–9 holds 100 per stack, 10–19 holds 200, 25 holds 300.
-            return BaseStack + StackPerStep * (level_ / LevelsPerStackStep);
+            return BaseStack + StackPerStep * (countedLevel / LevelsPerStackStep);
         }
 
         public int Slots => SlotsAt(Level);
