@@ -105,9 +105,9 @@ namespace Torvono.Gathering
         /// <summary>The held stacks as a list of item and count.</summary>
         public List<(Item, int)> Stacks()
         {
-            var list = new List<(Item, int)>();
-            foreach (var kv in Contents()) list.Add((kv.Key, kv.Value));
-            return list;
+            var stacks = new List<(Item, int)>();
+            foreach (var kv in Contents()) stacks.Add((kv.Key, kv.Value));
+            return stacks;
         }
 
         /// <summary>Returns what actually fit into the slots.</summary>
@@ -125,9 +125,9 @@ namespace Torvono.Gathering
                 {
                     // Rare pickups leave a brighter mark than passing loot.
                     bool rare = Items.IsRare(item);
-                    Color toneC = rare ? DamageNumbers.CritColor : DamageNumbers.MoneyColor;
+                    Color tone = rare ? DamageNumbers.CritColor : DamageNumbers.MoneyColor;
                     DamageNumbers.Spawn(transform.position + Vector3.up * 2.6f,
-                        $"+{put} {Items.Name(item)}", toneC, rare);
+                        $"+{put} {Items.Name(item)}", tone, rare);
                 }
             }
             // The message tells a capped stack apart from a bag with no empty compartment.
