@@ -40,15 +40,12 @@ namespace Torvono.Housing
                 ? HousingMenu.User.GetComponent<Inventory>() : null;
             if (bag == null) return;
 
-            var keys = new[]
-            {
-                TorvonoInput.NumberPressed,
-            };
+            int pressed = TorvonoInput.NumberPressed;
             // Key 1 stores the whole bag, key 2 takes everything back; any other number does
             // nothing here.
-            if (keys[0] == 1)
+            if (pressed == 1)
                 PrototypeHUD.Show($"Stored {plot.DepositAll(bag)} pieces.");
-            else if (keys[0] == 2)
+            else if (pressed == 2)
                 PrototypeHUD.Show($"Took {plot.TakeAll(bag)} pieces.");
         }
     }
