@@ -529,15 +529,15 @@ namespace Torvono.Housing
                 if (Mathf.Abs(x) > 2.2f) Pole(new Vector3(x, roofY - 0.35f, half + 0.25f));
             }
 
-            Block("Room Door", new Vector3(0f, 0.3f + 2.2f / 2f, -half + 0.5f + backDepth + 0.06f), new Vector3(1.2f, 2.2f, 0.1f), door, false);
+            Block("Room Door", new Vector3(0f, baseY + 2.2f / 2f, -half + 0.5f + backDepth + 0.06f), new Vector3(1.2f, 2.2f, 0.1f), door, false);
             if (metres >= 16)
             {
                 // the liwan: a colonnaded crossing tying the three wings together
                 float liwanZ = -half + 0.5f + backDepth + 1.6f;
                 // Columns run every 2.6 m, leaving 3 m clear at each end.
                 for (float x = -half + 3f; x <= half - 3f; x += 2.6f)
-                    Block("Liwan Column", new Vector3(x, 0.3f + roomH / 2f, liwanZ), new Vector3(0.45f, roomH, 0.45f), clay);
-                Block("Liwan Roof", new Vector3(0f, 0.3f + roomH + 0.1f, liwanZ - 0.8f), new Vector3(side - 1f, 0.2f, 1.9f), wood, false);
+                    Block("Liwan Column", new Vector3(x, baseY + roomH / 2f, liwanZ), new Vector3(0.45f, roomH, 0.45f), clay);
+                Block("Liwan Roof", new Vector3(0f, baseY + roomH + 0.1f, liwanZ - 0.8f), new Vector3(side - 1f, 0.2f, 1.9f), wood, false);
             }
 
             // a barjeel - a wind tower on the back rooms, two on the big house
@@ -545,7 +545,7 @@ namespace Torvono.Housing
             if (metres == 24)
                 Barjeel(new Vector3(-half * 0.45f, roofY, -half + 0.5f + backDepth / 2f));
             if (metres == 24)
-                Block("Diwaniya Door", new Vector3(-half + 0.5f + 4.5f, 0.3f + 2.2f / 2f, half - 0.5f + 0.06f), new Vector3(1.4f, 2.2f, 0.1f), door, false);
+                Block("Diwaniya Door", new Vector3(-half + 0.5f + 4.5f, baseY + 2.2f / 2f, half - 0.5f + 0.06f), new Vector3(1.4f, 2.2f, 0.1f), door, false);
         }
 
         private void Room(string name, Vector3 centre, Vector3 size)
