@@ -248,9 +248,9 @@ namespace Torvono.Net
             // Returning false lets the caller apply damage normally. Returning true means the hit
             // was handed off to the server.
             if (!IsClientOnly) return false;                          // server / solo: deal it locally
-            var rig = target.GetComponent<NetEnemy>();
-            if (!rig || !rig.IsSpawned) return false;                 // a plain local enemy
-            rig.RequestDamage(amount);
+            var netEnemy = target.GetComponent<NetEnemy>();
+            if (!netEnemy || !netEnemy.IsSpawned) return false;       // a plain local enemy
+            netEnemy.RequestDamage(amount);
             // The number is shown locally right away, because the actual health change arrives
             // later from the server.
             DamageNumbers.Spawn(target.transform.position + Vector3.up * target.numberHeight,
