@@ -96,8 +96,8 @@ namespace Torvono.Net
             {
                 Local = this;
                 // The owner's copy is bound to the local character, whose components it samples.
-                PlayerStats aspect = PlayerStats.Instance;
-                _local = aspect != null ? aspect.GetComponent<PlayerCombat>() : FindFirstObjectByType<PlayerCombat>();
+                PlayerStats stats = PlayerStats.Instance;
+                _local = stats != null ? stats.GetComponent<PlayerCombat>() : FindFirstObjectByType<PlayerCombat>();
                 if (_local != null)
                 {
                     _localHealth = _local.GetComponent<Health>();
