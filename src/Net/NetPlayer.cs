@@ -77,7 +77,7 @@ namespace Torvono.Net
         Health _localHealth;
         ThirdPersonController _localController;
         HumanoidRig _localRig;
-        global::Torvono.Mounts.Rider _localRider;
+        Rider _localRider;
         string _shownLook;
         CharacterLook _localLook;
         CharacterLook _avatarLook;
