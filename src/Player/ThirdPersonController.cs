@@ -40,7 +40,7 @@ namespace Torvono.Player
         /// <summary>
         /// Layer 2 is Ignore Raycast; the ground spherecast skips it.
         /// </summary>
-        const int PlayerLayerMask = ~(1 << 2);    // everything except the Ignore Raycast layer
+        const int GroundLayerMask = ~(1 << 2);    // everything except the Ignore Raycast layer
         public float SpeedMultiplier { get; set; } = 1f;
         public float BuffSpeedMultiplier { get; set; } = 1f;
         [Header("References")]
@@ -295,7 +295,7 @@ namespace Torvono.Player
             // 0.1 leeway.
             var dist = (_cc.height / 2f) - _cc.radius + _cc.skinWidth + 0.1f;
 
-            bool grounded = Physics.SphereCast(pos, radius, Vector3.down, out var hit, dist, PlayerLayerMask, QueryTriggerInteraction.Ignore);
+            bool grounded = Physics.SphereCast(pos, radius, Vector3.down, out var hit, dist, GroundLayerMask, QueryTriggerInteraction.Ignore);
             // Upward speed above 0.01 means not grounded, so a jump isn't cancelled by the ground
             // it just left.
             IsGrounded = grounded && _verticalVelocity <= 0.01f;
