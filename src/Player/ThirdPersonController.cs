@@ -251,8 +251,8 @@ namespace Torvono.Player
             if (move.sqrMagnitude < 0.01f && !TorvonoInput.SwimUpHeld && !TorvonoInput.SwimDownHeld && y < SurfaceHeight)
                 verticalTarget = floatUpSpeed;
 
-            var g = GetComponent<Torvono.Gathering.Gatherer>();
-            if (g != null && g.IsGathering)
+            var gatherer = GetComponent<Torvono.Gathering.Gatherer>();
+            if (gatherer != null && gatherer.IsGathering)
             {
                 inputDir = Vector3.zero;
                 verticalTarget = 0f;
@@ -308,8 +308,8 @@ namespace Torvono.Player
 
             _platform = hit.collider.GetComponentInParent<MovingPlatform>();
 
-            var disp = hit.collider.GetComponentInParent<DisappearingPlatform>();
-            if (disp != null) disp.NotifyStood();
+            var disappearing = hit.collider.GetComponentInParent<DisappearingPlatform>();
+            if (disappearing != null) disappearing.NotifyStood();
         }
 
         /// <summary>
