@@ -66,7 +66,7 @@ namespace Torvono.Player
         public bool IsSwimming { get; private set; }
 
         /// <summary>True while the player's head is under the water.</summary>
-        public bool IsUnderwater => IsSwimming && transform.position.y + 0.6f < 0.35f;
+        public bool IsUnderwater => IsSwimming && transform.position.y + 0.6f < World.WaterLevel;
 
         /// <summary>World height of the sea surface — anything at or below it is water.</summary>
         public static float SurfaceHeight
@@ -116,9 +116,9 @@ namespace Torvono.Player
             // The _leaveWaterUntil check keeps a jump out of the sea from being pulled straight
             // back into swimming for 0.6 s.
             IsSwimming = World.InSea(transform.position) && transform.position.y < 0.14999999f && Time.time >= _leaveWaterUntil;
-            // Only a grounded, dry spot above 0.35 counts, so the water, shallows and mid-air
+            // Only a grounded, dry spot above the water level counts, so the water, shallows and mid-air
             // positions never become LastLandPosition.
-            if (!IsSwimming && IsGrounded && transform.position.y > 0.35f)
+            if (!IsSwimming && IsGrounded && transform.position.y > World.WaterLevel)
                 LastLandPosition = transform.position; // where a fall brings you back (not the water, not rooftops)
 
             // Dashes and leaps keep land physics even over the sea, so scripted moves finish
