@@ -384,7 +384,7 @@ namespace Torvono.Game
                     // Ten palms evenly spaced, 36 degrees apart, on a 26-unit ring.
                     float ang = k * Mathf.PI * 2 / 10;
                     Stamp(wp.Position.x + Mathf.Cos(ang) * 26f, wp.Position.z + Mathf.Sin(ang) * 26f,
-                       4f, palm, ref canvas);
+                          4f, palm, ref canvas);
                 }
             }
 
@@ -396,14 +396,14 @@ namespace Torvono.Game
                 foreach (Transform house in village.transform)
                     if (house.name.StartsWith("House"))
                         Stamp(house.position.x, house.position.z,
-                           Mathf.Max(house.localScale.x, house.localScale.z) * 0.45f, palm, ref canvas);
+                              Mathf.Max(house.localScale.x, house.localScale.z) * 0.45f, palm, ref canvas);
 
             // a ring of walls around the centre
             Color hall = new Color(0.45f, 0.36f, 0.26f);
             // A stamp every 2 degrees, 180 in all, on a 56-unit circle around the world origin.
             for (int deg = 0; deg < 360; deg += 2)
                 Stamp(Mathf.Cos(deg * Mathf.Deg2Rad) * 56f, Mathf.Sin(deg * Mathf.Deg2Rad) * 56f,
-                   2f, hall, ref canvas);
+                      2f, hall, ref canvas);
             // Converting here lets the sRGB texture format re-encode on upload; converting twice,
             // or skipping it where needed, shifts every colour.
             if (toLinear)
